@@ -1,0 +1,70 @@
+using ObmeLia.Extensions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using System.Collections.Specialized;
+using System.Net;
+using System.Text;
+
+namespace LanteLor.Models
+{
+    /// <summary>
+    /// Copies an ASP.NET Core request into the IHttpListenerRequest shape; the body stays empty
+    /// until LoadBody is called.
+    /// </summary>
+    internal class AspRequestAdapter : IHttpListenerRequest
+    {
+        public Uri Url { get; private set; }
+        public NameValueCollection QueryString { get; private init; }
+        public IPEndPoint RemoteEndPoint { get; private init; }
+        public IPEndPoint LocalEndPoint { get; private init; }
+        public string ContentType { get; private init; }
+        public Encoding ContentEncoding { get; private init; }
+        public Stream InputStream { get; private set; }
+        public NameValueCollection Headers { get; private init; }
+
+        private readonly HttpRequest _request;
+
+        public AspRequestAdapter(HttpRequest request)
+        {
+            Url = new Uri(request.GetEncodedUrl());
+            QueryString = new NameValueCollection();
+            foreach(var qq in request.Query)
+            {
+                QueryString.Add(qq.Key, qq.Value);
+            }
+
+            var connectionInfo = request.HttpContext;
+            RemoteEndPoint = new IPEndPoint(connectionInfo.Connection.RemoteIpAddress, connectionInfo.Connection.RemotePort);
+            LocalEndPoint = new IPEndPoint(connectionInfo.Connection.LocalIpAddress, connectionInfo.Connection.LocalPort);
+            ContentType = request.ContentType;
+            // With no Content-Encoding header the platform default encoding is used; any other
+            // value must be a registered encoding name, or GetEncoding throws.
+            ContentEncoding = string.IsNullOrWhiteSpace(request.Headers.ContentEncoding) ? Encoding.Default : Encoding.GetEncoding(request.Headers.ContentEncoding);
+            // An empty placeholder, so InputStream is never null before LoadBody.
+            InputStream = new MemoryStream();
+
+            Headers = new NameValueCollection();
+            foreach(var rh in request.Headers)
+            {
+                Headers.Add(rh.Key, rh.Value);
+            }
+
+            _request = request;
+        }
+
+        public async Task LoadBody()
+        {
+            // Rewinding requires a seekable body, which the buffering middleware in Program
+            // provides.
+            _request.Body.Position = 0;  // just to be safe
+            using var reader = new StreamReader(_request.Body, leaveOpen: true);
+            var body = await reader.ReadToEndAsync();
+
+            // 'copy' the request body to a stream that can be disposed off, but leave
+            // the request body stream open since the request might not be from our listener
+            InputStream = new MemoryStream(ContentEncoding.GetBytes(body));
+
+            _request.Body.Position = 0;  // rewind to the head so it's available in case we still need access
+        }
+    }
+}

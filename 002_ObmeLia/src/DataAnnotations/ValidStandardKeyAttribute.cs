@@ -1,0 +1,14 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ObmeLia.DataAnnotations
+{
+    public class ValidStandardKeyAttribute : RegularExpressionAttribute
+    {
+        /// <summary>
+        /// Exactly 20 uppercase letters or digits. Null or empty passes, as with any
+        /// RegularExpressionAttribute.
+        /// </summary>
+        public ValidStandardKeyAttribute() : base("^[A-Z0-9]{20}$")
+        { }
+    }
+}

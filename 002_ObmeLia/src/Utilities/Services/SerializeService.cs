@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Json;
+
+namespace ObmeLia.Utilities.Services
+{
+    public interface ISerializeService
+    {
+        /// <summary>
+        /// serializes data to a memory stream which can be written to file or used as needed
+        /// </summary>
+        /// <param name="data">the object to serialize to a standard JSON memory stream</param>
+        /// <typeparam name="T">the object class type</typeparam>
+        MemoryStream WriteObjectToMemoryStream<T>(T data);
+
+        /// <summary>
+        /// serializes data to a string
+        /// </summary>
+        /// <param name="data">the object to serialize to a string</param>
+        /// <typeparam name="T">the object class type</typeparam>
+        string WriteObjectToString<T>(T data);
+
+        /// <summary>
+        /// serializes data to a MemoryStream buffer then converts it to an array
+        /// </summary>
+        /// <param name="data">the object to serialize to a standard JSON memory stream array</param>
+        /// <typeparam name="T">the object class type</typeparam>
+        byte[] WriteObjectToArray<T>(T data);
+
+        /// <summary>
+        /// Deserializes the given byte array into the provided type
+        /// </summary>
+        /// <typeparam name="T">Object type to deserialize</typeparam>
+        /// <param name="data">Data to deserialize</param>
+        /// <exception cref="SerializationException">Thrown if deserialization fails</exception>
+        /// <returns>The deserialized object</returns>
+        T ReadObjectFromBytes<T>(byte[] data);
+    }
+
+    public class SerializeService : ISerializeService
+    {
+        /// <summary>
+        /// The returned stream is left positioned at its end; callers reading it must rewind first,
+        /// and they own disposing it.
+        /// </summary>
+        public MemoryStream WriteObjectToMemoryStream<T>(T data)
+        {
+            MemoryStream objStream = new MemoryStream();
+            var settings = new DataContractJsonSerializerSettings();
+
+			// Serialize dictionaries as plain JSON objects
+			settings.UseSimpleDictionaryFormat = true;
+            // Uses the runtime type of data, not T, so derived types serialize with their own
+            // members; a null data throws here.
+            var serializer1 = new DataContractJsonSerializer(data.GetType(), settings);
+            serializer1.WriteObject(objStream, data);
+            return objStream;
+        }
+
+        public string WriteObjectToString<T>(T data)
+        {
+            using (MemoryStream objStream = WriteObjectToMemoryStream(data))
+            {
+                // Set position to beginning of stream before writing to string as WriteObject doesn't
+                // set it back to the beginning.
+                objStream.Position = 0;
+                using (StreamReader sr = new System.IO.StreamReader(objStream))
+                {
+                    // StreamReader disposes the underlying stream too; the outer using then
+                    // disposes it a second time, which MemoryStream tolerates.
+                    return sr.ReadToEnd();
+                }
+            }
+        }
+
+        public byte[] WriteObjectToArray<T>(T data)
+        {
+            using (MemoryStream objStream = WriteObjectToMemoryStream(data))
+            {
+                // ToArray copies the whole buffer regardless of position, so no rewind is needed
+                // here.
+                return objStream.ToArray();
+            }
+        }
+
+        public T ReadObjectFromBytes<T>(byte[] data)
+        {
+            // An empty array yields default(T) (null for reference types) instead of a
+            // deserialization error; a null array throws.
+            if (data.Length < 1)
+            {
+                return default(T);
+            }
+
+            MemoryStream dataStream = new MemoryStream();
+            dataStream.Write(data, 0, data.Length);
+            dataStream.Position = 0;
+
+            var settings = new DataContractJsonSerializerSettings();
+
+			// Serialize dictionaries as plain JSON objects
+			settings.UseSimpleDictionaryFormat = true;
+
+            // Must use the same simple dictionary format as writing so dictionaries round-trip as
+            // plain JSON objects.
+            DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(T), settings);
+            return (T)deserializer.ReadObject(dataStream);
+        }
+    }
+}
