@@ -4,7 +4,6 @@ using ObmeLia.Logging;
 using ObmeLia.Health;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ObmeLia.Windows;
 
 namespace LanteLor;
 
@@ -64,7 +63,7 @@ public class HttpHandler : IUriHandler
                             httpOrigin,
                             browserFilename,
                             browserProcessOwner,
-                            sslCertToFetchFrom: null,
+                            desktopSessionKey: null,
                             false);
                 var healthCheckData = new HealthCheckData(
                                       txid,
@@ -99,7 +98,7 @@ public class HttpHandler : IUriHandler
                                                                                     registerCommand.HttpOrigin,
                                                                                     browserFilename: null,
                                                                                     browserProcessOwner: null,
-                                                                                    sslCertToFetchFrom: null,
+                                                                                    desktopSessionKey: null,
                                                                                     false);
                     var healthCheckData = new HealthCheckData(
                                           txid,

@@ -6,7 +6,6 @@ using ObmeLia.Configuration;
 using ObmeLia.Extensions;
 using ObmeLia.Logging;
 using ObmeLia.WiFi;
-using ObmeLia.Windows;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Extensions;

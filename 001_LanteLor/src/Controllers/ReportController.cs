@@ -21,7 +21,7 @@ public class ReportController : ValnovanControllerBase
 	/// Every action here, the OPTIONS preflight included, is checked with the route options of the
 	/// secure report handler.
 	/// </summary>
-	protected override IEnumerable<RouteOption?> HandlerRouteOptions => _secureReportHandler.RouteOptions;
+	protected override IEnumerable<RouteOption> HandlerRouteOptions => _secureReportHandler.RouteOptions;
 
 	protected override ILog Logger { get; } = LogManager.GetLogger<ReportController>();
 	

@@ -15,7 +15,7 @@ namespace LanteLor.Controllers;
 public abstract class ValnovanControllerBase : ControllerBase
 {
     protected abstract ILog Logger { get; }
-    protected abstract IEnumerable<RouteOption?> HandlerRouteOptions { get; }
+    protected abstract IEnumerable<RouteOption> HandlerRouteOptions { get; }
 
     private readonly IConnectionService _connectionService;
     private readonly IProcessService _processService;
@@ -55,7 +55,7 @@ public abstract class ValnovanControllerBase : ControllerBase
     {
 	    await PerformRequest(async (request, response) =>
 	    {
-		    await handler.HandleAsync(request, response);
+		    await handler.Post(request, response);
 	    });
     }
     

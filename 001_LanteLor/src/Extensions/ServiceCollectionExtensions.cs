@@ -9,7 +9,6 @@ using ObmeLia.Web;
 using ObmeLia.Health;
 using ObmeLia.Health.Firewall;
 using ObmeLia.Communication.Handlers;
-using ObmeLia.Definitions;
 using ObmeLia.Communication;
 using ObmeLia.Communication.Rpc;
 

@@ -15,7 +15,7 @@ namespace ObmeLia.Health
         /// passed in.
         /// </summary>
         public RegistrationData(string transactionId, string computerUserPublicKey, string computerPublicKey, string computerKey, string userKey, IHealthCheckData healthCheckData)
-            : base(transactionId, healthCheckData)
+            : base(transactionId, null, null, null, healthCheckData)
         {
             ComputerUserPublicKey = computerUserPublicKey;
             ComputerPublicKey = computerPublicKey;

@@ -6,7 +6,7 @@ using Common.Logging;
 
 namespace ObmeLia.Utilities
 {
-    public class RpcUtilities
+    public static class RpcUtilities
     {
         /// <summary>
         /// Best-effort reply: it logs the error and sends a response carrying the message. Any
@@ -14,7 +14,7 @@ namespace ObmeLia.Utilities
         /// error are not thrown again.
         /// </summary>
         public static async Task SendErrorResponse<TResponse>(
-            IRpcConnection connection,
+            this IRpcConnection connection,
             string message,
             ILog logger,
             Func<TResponse, TResponse> responseCustomizer = null)

@@ -1,4 +1,3 @@
-using ObmeLia.Communication.Results.HelperObjects;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

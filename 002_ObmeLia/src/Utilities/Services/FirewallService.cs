@@ -2,14 +2,6 @@ using ObmeLia.Health.Firewall;
 
 namespace ObmeLia.Utilities.Services
 {
-    /// <summary>
-    /// Reports whether any of the configured firewalls is on.
-    /// </summary>
-    public interface IFirewallService
-    {
-        bool IsFirewallEnabled();
-    }
-
     public class FirewallService : IFirewallService
     {
         private List<IFirewall> supportedFirewalls;

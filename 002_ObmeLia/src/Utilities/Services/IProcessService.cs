@@ -35,8 +35,7 @@ namespace ObmeLia.Utilities.Services
         void OpenWebpageUsingUrl(string url);
 
         /// <summary>
-        /// The result is a process name, not an id, so callers cannot use it to look up the process
-        /// again.
+        /// The result is the listening process's id as text, or "" when no process is found.
         /// </summary>
         string GetProcessUsingPort(int portNumber);
         string GetFilePathFromProcess(IProcess process);

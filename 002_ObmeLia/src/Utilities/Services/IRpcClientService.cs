@@ -12,7 +12,7 @@ namespace ObmeLia.Utilities.Services
         /// <summary>
         /// Enroll a user with the given account key, user key, and computer public key
         /// </summary>
-        Task<(string signedSecurityBlock, string signature)> Register(string akey, string ukey, string compkey, bool isComputerPublicKeyMissing);
+        Task<(string userPublicKey, string computerPublicKey)> Register(string akey, string ukey, string compkey, bool isComputerPublicKeyMissing);
 
         /// <summary>
         /// The payload is sent unsigned; the server returns the signatures.

@@ -2,31 +2,6 @@ using ObmeLia.Exceptions;
 
 namespace ObmeLia.Utilities.Services
 {
-    public interface IKeyStorageService
-    {
-        /// <exception cref="ArgumentException"> The name contains unsupported paths </exception>
-        void StoreKey(string name, byte[] bytes);
-
-        /// <exception cref="ArgumentException"> The name contains unsupported paths </exception>
-        /// <exception cref="FileNotFoundException"> The file being accessed does not exist </exception>
-        /// <exception cref="DirectoryNotFoundException"> The path references in the name does not exist </exception>
-        /// <exception cref="IOException"> There is an IO error while reading the file </exception>
-        byte[] RetrieveKey(string name);
-
-        /// <summary>
-        /// Attempt to retrieve a stored key, returning null on failure instead of throwing exceptions
-        /// Failure cases include:
-        /// - The name is null, whitespace, or contains unsupported paths
-        /// - The file being accessed does not exist
-        /// - The path in the name does not exist
-        /// - The path, resulting from the name, is outside of the application data path
-        /// - There is an IO error while reading the file
-        /// </summary>
-        byte[]? TryRetrieveKey(string? name);
-
-        void DeleteKeys(IEnumerable<string> names);
-    }
-
     /// <summary>
     /// Stores key files as flat names under one root directory; names may not contain path
     /// separators or "..".

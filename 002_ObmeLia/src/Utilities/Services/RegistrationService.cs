@@ -5,47 +5,6 @@ using Tpm2Lib;
 
 namespace ObmeLia.Utilities.Services
 {
-    public interface IRegistrationService
-    {
-        /// <summary> Determine if the public and private keys exist for the key pair </summary>
-        bool HasSigningKey(string akey, string ukey);
-
-        /// <summary> Create a user signing key using the provided key pair and return the corresponding PEM-formatted public key </summary>
-        /// <exception cref="IOException"> Thrown when there are issues with filesystem access </exception>
-        string CreateUserSigningKey(string akey, string ukey);
-
-        /// <summary> Get or create a computer signing key corresponding to the provided key </summary>
-        /// <exception cref="IOException"> Thrown when there are issues with filesystem access </exception>
-        string GetOrCreateValnovanComputerSigningKey(string akey, bool isComputerPublicKeyMissing);
-
-        /// <summary> Remove the computer signing keypair corresponding to the provided key </summary>
-        void RemoveValnovanComputerKeys(string akey);
-
-        /// <summary> Sign a provided byte representation using the keys corresponding to the key pair </summary>
-        byte[] Sign(string akey, string ukey, byte[] dataToSign);
-
-        /// <summary> Sign the provided string as UTF-8 text using the key corresponding to the provided key pair </summary>
-        byte[] Sign(string akey, string ukey, string stringToSign);
-
-        /// <summary> Sign a provided byte representation using the computer's keys</summary>
-        byte[] SignAsComputer(string akey, byte[] dataToSign);
-
-        /// <summary> Encrypt a provided computer key and store the encrypted value </summary>
-        void EncryptAndStoreCompkey(string akey, string compkey);
-
-        /// <summary> Retrieve and decrypt a computerKey associated with the bundle </summary>
-        /// <exception cref="IOException"> Thrown when there are issues with filesystem access </exception>
-        string RetrieveAndDecryptCompkey(string akey);
-
-        /// Encrypt a provided valnovan device id and store the encrypted value
-        void EncryptAndStoreValnovanDeviceId(string ztnaId, int orgId, string valnovanDeviceId);
-
-        /// Retrieve and decrypt a device associated with the ztna id
-        string RetrieveAndDecryptValnovanDeviceId(string ztnaId, int orgId);
-
-        void RemoveKeys(string akey, string ukey);
-    }
-
     /// <inheritdoc/>
     public class RegistrationService : IRegistrationService
     {

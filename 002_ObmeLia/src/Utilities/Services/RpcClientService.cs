@@ -6,42 +6,6 @@ using ObmeLia.Logging;
 
 namespace ObmeLia.Utilities.Services
 {
-    public interface IRpcClientService
-    {
-
-        /// <summary>
-        /// Creates user and computer keypairs for the customer and returns the public keys
-        /// to be uploaded to the cloud service
-        /// </summary>
-        /// <exception cref="TimeoutException">Timeout occurred attempting communication with endpoint</exception>
-        /// <exception cref="IOException">Communication with endpoint failed</exception>
-        /// <exception cref="InvalidOperationException">Endpoint returned error response</exception>
-        Task<(string userPublicKey, string computerPublicKey)> Register(string akey, string ukey, string compkey, bool isComputerPublicKeyMissing);
-
-        /// <summary>
-        /// Signs the provided unsigned payload using the appropriate keys and
-        /// waits for a signed response
-        /// </summary>
-        /// <exception cref="TimeoutException">Timeout occurred attempting communication with endpoint</exception>
-        /// <exception cref="IOException">Communication with endpoint failed</exception>
-        /// <exception cref="InvalidOperationException">Endpoint returned error response</exception>
-        Task<ValnovanSecurePayloadSignatures> SignPayload(string akey, string ukey, byte[] unsignedPayload);
-
-        /// <summary>
-        /// Requests removal of the registration data for the provided key pair
-        /// </summary>
-        /// <exception cref="TimeoutException">Timeout occurred attempting communication with endpoint</exception>
-        /// <exception cref="IOException">Communication with endpoint failed</exception>
-        /// <exception cref="InvalidOperationException">Endpoint returned error response</exception>
-        Task<bool> CleanupRegistrationData(string akey, string ukey);
-
-        /// <returns>The compkey associated with the provided AKEY</returns>
-        /// <exception cref="TimeoutException">Timeout occurred attempting communication with endpoint</exception>
-        /// <exception cref="IOException">Communication with endpoint failed</exception>
-        /// <exception cref="InvalidOperationException">Endpoint returned error response</exception>
-        Task<string> GetComputerKey(string akey);
-    }
-
     public class RpcClientService : IRpcClientService
     {
         private static ILog logger = LogManager.GetLogger<RpcClientService>();

@@ -4,39 +4,6 @@ using System.Runtime.Serialization.Json;
 
 namespace ObmeLia.Utilities.Services
 {
-    public interface ISerializeService
-    {
-        /// <summary>
-        /// serializes data to a memory stream which can be written to file or used as needed
-        /// </summary>
-        /// <param name="data">the object to serialize to a standard JSON memory stream</param>
-        /// <typeparam name="T">the object class type</typeparam>
-        MemoryStream WriteObjectToMemoryStream<T>(T data);
-
-        /// <summary>
-        /// serializes data to a string
-        /// </summary>
-        /// <param name="data">the object to serialize to a string</param>
-        /// <typeparam name="T">the object class type</typeparam>
-        string WriteObjectToString<T>(T data);
-
-        /// <summary>
-        /// serializes data to a MemoryStream buffer then converts it to an array
-        /// </summary>
-        /// <param name="data">the object to serialize to a standard JSON memory stream array</param>
-        /// <typeparam name="T">the object class type</typeparam>
-        byte[] WriteObjectToArray<T>(T data);
-
-        /// <summary>
-        /// Deserializes the given byte array into the provided type
-        /// </summary>
-        /// <typeparam name="T">Object type to deserialize</typeparam>
-        /// <param name="data">Data to deserialize</param>
-        /// <exception cref="SerializationException">Thrown if deserialization fails</exception>
-        /// <returns>The deserialized object</returns>
-        T ReadObjectFromBytes<T>(byte[] data);
-    }
-
     public class SerializeService : ISerializeService
     {
         /// <summary>

@@ -10,6 +10,14 @@ namespace ObmeLia.Health.Linux.Utilities
         /// </summary>
         public static string RunCommandGetOutput(string command, string arguments)
         {
+            return RunCommandGetOutput(command, arguments, out _);
+        }
+
+        /// <summary>
+        /// As above, and also gives the exit code of the process.
+        /// </summary>
+        public static string RunCommandGetOutput(string command, string arguments, out int exitCode)
+        {
             using (Process process = new Process())
             {
                 process.StartInfo = new ProcessStartInfo
@@ -26,6 +34,7 @@ namespace ObmeLia.Health.Linux.Utilities
                 // buffer cannot deadlock against WaitForExit.
                 string Output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                exitCode = process.ExitCode;
 
                 if (Output == null)
                     Output = "";

@@ -1,0 +1,13 @@
+namespace ObmeLia.Command
+{
+    public enum CommandType
+    {
+        Report,
+        Status,
+        CloseApp,
+        NotifyUpdate,
+        Feature,
+        Register,
+        BluetoothAdvertisement
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObmeLia.Communication.RouteOptions;
+
+public enum RouteOption
+{
+    EvteDex,
+    ValnovanSigned
+}

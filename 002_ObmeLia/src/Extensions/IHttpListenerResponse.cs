@@ -1,0 +1,9 @@
+namespace ObmeLia.Extensions;
+
+using System.Net;
+
+public interface IHttpListenerResponse
+{
+    int StatusCode { get; set; }
+    WebHeaderCollection Headers { get; set; }
+}

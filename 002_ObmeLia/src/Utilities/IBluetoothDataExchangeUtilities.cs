@@ -1,0 +1,7 @@
+namespace ObmeLia.Utilities
+{
+    public interface IBluetoothDataExchangeUtilities
+    {
+        bool IsBluetoothDataExchangeEnabledByAdmin();
+    }
+}
