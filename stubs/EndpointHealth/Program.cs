@@ -30,14 +30,9 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 int port = int.Parse(builder.Configuration["port"] ?? Environment.GetEnvironmentVariable("ENDPOINTHEALTH_PORT") ?? "8443");
 string caDir = builder.Configuration["cadir"] ?? Environment.GetEnvironmentVariable("ENDPOINTHEALTH_CADIR") ?? DefaultCaDir();
 
-X509Certificate2 caCertificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(caDir, "ca.crt")));
 X509Certificate2 serverCertificate = IssueServerCertificate(caDir);
 
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(https =>
-{
-    https.ServerCertificate = serverCertificate;
-    https.ServerCertificateChain = new X509Certificate2Collection(caCertificate);
-})));
+builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(serverCertificate)));
 
 var app = builder.Build();
 
