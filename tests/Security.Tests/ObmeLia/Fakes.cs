@@ -2,6 +2,7 @@ using System.Collections.Specialized;
 using System.Net;
 using System.Text;
 using ObmeLia.Extensions;
+using ObmeLia.Health;
 using ObmeLia.Utilities.Services;
 using Xunit;
 
@@ -80,4 +81,58 @@ internal sealed class FakeHashingService(Func<string, uint> value) : IHashingSer
 {
     public byte[] ComputeSha256Hash(byte[] input) => BitConverter.GetBytes(value(Encoding.UTF8.GetString(input)));
     public byte[] ComputeSha256Hash(Stream stream) => throw new NotSupportedException();
+}
+
+/// <summary>
+/// Answers the command lines it knows (an Exception answer is thrown) and maps socket inodes to the
+/// pids holding them; any other command line fails the test.
+/// </summary>
+internal sealed class FakeProcessTable(Dictionary<string, object> commands, Dictionary<ulong, int> socketOwners = null) : IProcessService
+{
+    public string RunCommandGetOutput(string command, string arguments = "", bool throwOnError = false)
+    {
+        Assert.True(commands.TryGetValue($"{command} {arguments}", out var answer), $"unexpected command {command} {arguments}");
+        return answer as string ?? throw (Exception)answer;
+    }
+
+    public int? GetProcessIdFromSocketInode(ulong inode, IFilesystemService filesystemService = null) =>
+        socketOwners.TryGetValue(inode, out var pid) ? pid : null;
+    public IProcess GetProcessById(int processId) => new FakeProcess(processId);
+
+    public int RunCommandGetExitCode(string command, string arguments = "") => throw new NotSupportedException();
+    public string GetAssemblyName() => throw new NotSupportedException();
+    public string GetExecutableDirectory() => throw new NotSupportedException();
+    public string GetExecutableFileName() => throw new NotSupportedException();
+    public string GetExecutablePath() => throw new NotSupportedException();
+    public bool IsAdministrator() => throw new NotSupportedException();
+    public bool IsRunning(string processName) => throw new NotSupportedException();
+    public void StartProcessViaControlPanel(string controlPanelProcess) => throw new NotSupportedException();
+    public void StartUriProcess(string uri) => throw new NotSupportedException();
+    public string GetProcessNameFromPid(int pid) => throw new NotSupportedException();
+    public string GetServiceNameFromPid(int pid) => throw new NotSupportedException();
+    public string GetFileVersionFromProcess(IProcess process) => throw new NotSupportedException();
+    public void RunCommandWithAdminElevation(string command, string arguments = "") => throw new NotSupportedException();
+    public void OpenWebpageUsingUrl(string url) => throw new NotSupportedException();
+    public string GetProcessUsingPort(int portNumber) => throw new NotSupportedException();
+    public string GetFilePathFromProcess(IProcess process) => throw new NotSupportedException();
+    public string GetFilePathFromProcessId(int processId) => throw new NotSupportedException();
+}
+
+internal sealed class FakeProcess(int id) : IProcess
+{
+    public int Id => id;
+
+    public string ProcessName => throw new NotSupportedException();
+    public IntPtr Handle => throw new NotSupportedException();
+    public string ProcessOwner => throw new NotSupportedException();
+    public string GetMainModuleFileName() => throw new NotSupportedException();
+}
+
+/// <summary>Keeps each user's local data in memory.</summary>
+internal sealed class FakeLocalDataService : ILocalDataService
+{
+    public Dictionary<string, ILocalData> Data { get; } = new();
+
+    public ILocalData GetLocalData(string userName) => Data.GetValueOrDefault(userName);
+    public void SaveLocalData(string userName, ILocalData localData) => Data[userName] = localData;
 }
