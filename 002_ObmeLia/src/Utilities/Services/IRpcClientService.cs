@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 namespace ObmeLia.Utilities.Services
 {
     /// <summary>
-    /// Calls to the registration server. Register returns the signed security block and its
-    /// signature together, and callers should keep them as a pair.
+    /// Calls to the registration server. Register returns the user's and the computer's public
+    /// keys together, and callers should keep them as a pair.
     /// </summary>
     public interface IRpcClientService
     {
