@@ -12,36 +12,8 @@ namespace Security.Tests.ObmeLia;
 /// Answers the one command line a test expects with the given output (or exit code, as text),
 /// or throws the given error. Any other command line fails the test.
 /// </summary>
-internal sealed class FakeProcessService(string commandLine, string output, Exception error = null) : IProcessService
-{
-    private string Run(string command, string arguments)
-    {
-        Assert.Equal(commandLine, $"{command} {arguments}");
-        return error == null ? output : throw error;
-    }
-
-    public string RunCommandGetOutput(string command, string arguments = "", bool throwOnError = false) => Run(command, arguments);
-    public int RunCommandGetExitCode(string command, string arguments = "") => int.Parse(Run(command, arguments));
-
-    public string GetAssemblyName() => throw new NotSupportedException();
-    public string GetExecutableDirectory() => throw new NotSupportedException();
-    public string GetExecutableFileName() => throw new NotSupportedException();
-    public string GetExecutablePath() => throw new NotSupportedException();
-    public bool IsAdministrator() => throw new NotSupportedException();
-    public bool IsRunning(string processName) => throw new NotSupportedException();
-    public void StartProcessViaControlPanel(string controlPanelProcess) => throw new NotSupportedException();
-    public void StartUriProcess(string uri) => throw new NotSupportedException();
-    public string GetProcessNameFromPid(int pid) => throw new NotSupportedException();
-    public string GetServiceNameFromPid(int pid) => throw new NotSupportedException();
-    public string GetFileVersionFromProcess(IProcess process) => throw new NotSupportedException();
-    public void RunCommandWithAdminElevation(string command, string arguments = "") => throw new NotSupportedException();
-    public void OpenWebpageUsingUrl(string url) => throw new NotSupportedException();
-    public string GetProcessUsingPort(int portNumber) => throw new NotSupportedException();
-    public string GetFilePathFromProcess(IProcess process) => throw new NotSupportedException();
-    public string GetFilePathFromProcessId(int processId) => throw new NotSupportedException();
-    public IProcess GetProcessById(int processId) => throw new NotSupportedException();
-    public int? GetProcessIdFromSocketInode(ulong inode, IFilesystemService filesystemService = null) => throw new NotSupportedException();
-}
+internal sealed class FakeProcessService(string commandLine, string output, Exception error = null)
+    : FakeProcessTable(new() { [commandLine] = (object)error ?? output });
 
 /// <summary>Serves the lines of one file.</summary>
 internal sealed class FakeFilesystemService(string path, params string[] lines) : IFilesystemService
@@ -87,19 +59,20 @@ internal sealed class FakeHashingService(Func<string, uint> value) : IHashingSer
 /// Answers the command lines it knows (an Exception answer is thrown) and maps socket inodes to the
 /// pids holding them; any other command line fails the test.
 /// </summary>
-internal sealed class FakeProcessTable(Dictionary<string, object> commands, Dictionary<ulong, int> socketOwners = null) : IProcessService
+internal class FakeProcessTable(Dictionary<string, object> commands, Dictionary<ulong, int> socketOwners = null) : IProcessService
 {
     public string RunCommandGetOutput(string command, string arguments = "", bool throwOnError = false)
     {
         Assert.True(commands.TryGetValue($"{command} {arguments}", out var answer), $"unexpected command {command} {arguments}");
-        return answer as string ?? throw (Exception)answer;
+        return answer is Exception error ? throw error : (string)answer;
     }
+
+    public int RunCommandGetExitCode(string command, string arguments = "") => int.Parse(RunCommandGetOutput(command, arguments));
 
     public int? GetProcessIdFromSocketInode(ulong inode, IFilesystemService filesystemService = null) =>
         socketOwners.TryGetValue(inode, out var pid) ? pid : null;
     public IProcess GetProcessById(int processId) => new FakeProcess(processId);
 
-    public int RunCommandGetExitCode(string command, string arguments = "") => throw new NotSupportedException();
     public string GetAssemblyName() => throw new NotSupportedException();
     public string GetExecutableDirectory() => throw new NotSupportedException();
     public string GetExecutableFileName() => throw new NotSupportedException();
