@@ -189,8 +189,6 @@ public abstract class Tpm2Device : IDisposable
     private static ECCurve Curve(EccCurve curveID) => curveID switch
     {
         EccCurve.NistP256 => ECCurve.NamedCurves.nistP256,
-        EccCurve.NistP384 => ECCurve.NamedCurves.nistP384,
-        EccCurve.NistP521 => ECCurve.NamedCurves.nistP521,
         _ => throw new NotSupportedException($"ECC curve {curveID} is not supported"),
     };
 

@@ -24,7 +24,7 @@ public class Tpm2 : IDisposable
     }
 
     /// <summary>The owner hierarchy's authorization value: empty, as on a TPM nobody took ownership of.</summary>
-    public AuthValue OwnerAuth { get; set; } = new AuthValue();
+    public AuthValue OwnerAuth { get; } = new AuthValue();
 
     public TpmHandle CreatePrimary(
         TpmHandle primaryHandle,

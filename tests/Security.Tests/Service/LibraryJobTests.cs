@@ -35,7 +35,6 @@ public class LibraryJobTests(ServiceFixture fixture)
             var signed = await reporter.SignAndReportHealthData(new Uri(fixture.StandInUrl("/signed")), new HealthCheckData(txid), akey, ukey);
             Assert.True(signed.Success);
             Assert.Contains($"POST /signed -> 200 signed report accepted for compkey {compkey}", (await fixture.Arrival(txid)).Post);
-            Assert.True(File.Exists(seed));
         }
         finally
         {

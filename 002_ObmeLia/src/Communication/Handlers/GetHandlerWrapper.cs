@@ -1,22 +1,23 @@
-namespace ObmeLia.Communication.Handlers;
-
 using ObmeLia.Extensions;
 
-/// <summary>
-/// Runs a GET handler to completion for callers that do not await it, so its exceptions, such as
-/// HttpListenerException, reach the caller's try.
-/// </summary>
-public class GetHandlerWrapper
+namespace ObmeLia.Communication.Handlers
 {
-    private readonly IGetHandler handler;
-
-    public GetHandlerWrapper(IGetHandler handler)
+    /// <summary>
+    /// Runs a GET handler to completion for callers that do not await it, so its exceptions, such as
+    /// HttpListenerException, reach the caller's try.
+    /// </summary>
+    public class GetHandlerWrapper
     {
-        this.handler = handler;
-    }
+        private readonly IGetHandler handler;
 
-    public void GetHandle(IHttpListenerRequest request, IHttpListenerResponse response)
-    {
-        handler.Get(request, response).GetAwaiter().GetResult();
+        public GetHandlerWrapper(IGetHandler handler)
+        {
+            this.handler = handler;
+        }
+
+        public void GetHandle(IHttpListenerRequest request, IHttpListenerResponse response)
+        {
+            handler.Get(request, response).GetAwaiter().GetResult();
+        }
     }
 }

@@ -1,9 +1,10 @@
-namespace ObmeLia.Communication.Handlers;
-
-using System.Threading.Tasks;
 using ObmeLia.Extensions;
+using System.Threading.Tasks;
 
-public interface IGetHandler : IHandler
+namespace ObmeLia.Communication.Handlers
 {
-    Task Get(IHttpListenerRequest request, IHttpListenerResponse response);
+    public interface IGetHandler : IHandler
+    {
+        Task Get(IHttpListenerRequest request, IHttpListenerResponse response);
+    }
 }

@@ -1,12 +1,13 @@
-namespace ObmeLia.Communication.Handlers;
-
-using System.Collections.Generic;
 using ObmeLia.Communication.RouteOptions;
+using System.Collections.Generic;
 
-/// <summary>
-/// A route's handler; its route options are enforced before it runs.
-/// </summary>
-public interface IHandler
+namespace ObmeLia.Communication.Handlers
 {
-    IEnumerable<RouteOption> RouteOptions { get; }
+    /// <summary>
+    /// A route's handler; its route options are enforced before it runs.
+    /// </summary>
+    public interface IHandler
+    {
+        IEnumerable<RouteOption> RouteOptions { get; }
+    }
 }

@@ -1,9 +1,10 @@
-namespace ObmeLia.Communication.Handlers;
-
-using System.Threading.Tasks;
 using ObmeLia.Extensions;
+using System.Threading.Tasks;
 
-public interface IPostHandler : IHandler
+namespace ObmeLia.Communication.Handlers
 {
-    Task Post(IHttpListenerRequest request, IHttpListenerResponse response);
+    public interface IPostHandler : IHandler
+    {
+        Task Post(IHttpListenerRequest request, IHttpListenerResponse response);
+    }
 }

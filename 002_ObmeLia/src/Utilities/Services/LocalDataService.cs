@@ -43,17 +43,8 @@ namespace ObmeLia.Utilities.Services
             filesystemService.WriteAllBytes(path, serializeService.WriteObjectToArray(localData), UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
 
-        /// <summary>
-        /// The user name becomes the file name, so one with a path separator could leave the
-        /// directory; Linux user names never contain one.
-        /// </summary>
         private static string GetLocalDataFilePath(string userName)
         {
-            if (string.IsNullOrWhiteSpace(userName) || userName.Contains('/'))
-            {
-                throw new ArgumentException("user name is not valid: " + userName, nameof(userName));
-            }
-
             return Path.Combine(LocalDataPath, userName + ".json");
         }
     }

@@ -12,9 +12,6 @@ namespace ObmeLia.Utilities.Services
     {
         private readonly ILocalDataService localDataService;
 
-        /// <summary> Keeps concurrent first calls for one user from storing two different salts. </summary>
-        private readonly object saltLock = new object();
-
         /// <param name="localDataService"> Pass in null to use the file store under /etc/opt/valnovan/devicehealth. </param>
         public UserService(ILocalDataService? localDataService = null)
         {
@@ -23,19 +20,16 @@ namespace ObmeLia.Utilities.Services
 
         public string GetAndStoreSalt(string userName)
         {
-            lock (saltLock)
+            var storedSalt = localDataService.GetLocalData(userName)?.Salt;
+            if (!string.IsNullOrEmpty(storedSalt))
             {
-                var storedSalt = localDataService.GetLocalData(userName)?.Salt;
-                if (!string.IsNullOrEmpty(storedSalt))
-                {
-                    return storedSalt;
-                }
-
-                // 256 random bits from the system's cryptographic generator, as hex.
-                var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-                localDataService.SaveLocalData(userName, new LocalData(salt));
-                return salt;
+                return storedSalt;
             }
+
+            // 256 random bits from the system's cryptographic generator, as hex.
+            var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            localDataService.SaveLocalData(userName, new LocalData(salt));
+            return salt;
         }
     }
 }
