@@ -43,8 +43,8 @@ public class HttpHandler : IUriHandler
 
         if (command is HealthReportCommand healthReportCommand)
         {
-            // Fire-and-forget: the task is not awaited or observed, and unlike the register branch
-            // there is no try/catch, so a failure here surfaces nowhere in this method.
+            // Fire-and-forget: the task is not awaited; a failure is only logged, as in the register
+            // branch.
             Task.Run(async () =>
             {
                 // TransactionID may be null, giving a null txid; the register branch calls
@@ -76,7 +76,7 @@ public class HttpHandler : IUriHandler
                 var ukey = healthReportCommand.UKey;
                 var serviceUri = healthReportCommand.ServiceUri;
                 await DeviceHealthReporter.ReportHealthData(serviceUri, healthCheckData);
-            });
+            }).ContinueWith(t => logger.Error("An unknown error occurred while reporting health", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             return Task.FromResult(true);
         }
 

@@ -134,7 +134,7 @@ namespace LanteLor.Extensions
             // format.
             var pinnedCertificateShas = new HashSet<string>(resourcePaths.Select(resourcePath =>
             {
-                Stream stream = assembly.GetManifestResourceStream(resourcePath);
+                using Stream stream = assembly.GetManifestResourceStream(resourcePath);
                 // A resource that cannot be opened is dropped by the null filter below rather than
                 // failing the whole set.
                 if (stream == null)
@@ -153,7 +153,7 @@ namespace LanteLor.Extensions
 
                 // Throws if a matching resource is not a parseable certificate, which stops
                 // service registration.
-                var certificate = new X509Certificate2(data);
+                using var certificate = new X509Certificate2(data);
                 using (SHA256 sha256 = SHA256.Create())
                 {
                     // RawData is the encoded certificate, so the hash covers the whole certificate

@@ -37,9 +37,9 @@ namespace LanteLor.Models
             RemoteEndPoint = new IPEndPoint(connectionInfo.Connection.RemoteIpAddress, connectionInfo.Connection.RemotePort);
             LocalEndPoint = new IPEndPoint(connectionInfo.Connection.LocalIpAddress, connectionInfo.Connection.LocalPort);
             ContentType = request.ContentType;
-            // With no Content-Encoding header the platform default encoding is used; any other
-            // value must be a registered encoding name, or GetEncoding throws.
-            ContentEncoding = string.IsNullOrWhiteSpace(request.Headers.ContentEncoding) ? Encoding.Default : Encoding.GetEncoding(request.Headers.ContentEncoding);
+            // The charset of the Content-Type header, as HttpListenerRequest gives it; without one,
+            // or with one that is not a registered encoding name, the platform default is used.
+            ContentEncoding = request.GetTypedHeaders().ContentType?.Encoding ?? Encoding.Default;
             // An empty placeholder, so InputStream is never null before LoadBody.
             InputStream = new MemoryStream();
 
@@ -57,12 +57,13 @@ namespace LanteLor.Models
             // Rewinding requires a seekable body, which the buffering middleware in Program
             // provides.
             _request.Body.Position = 0;  // just to be safe
-            using var reader = new StreamReader(_request.Body, leaveOpen: true);
-            var body = await reader.ReadToEndAsync();
+            var body = new MemoryStream();
+            await _request.Body.CopyToAsync(body);
 
-            // 'copy' the request body to a stream that can be disposed off, but leave
+            // copy the request body's bytes to a stream that can be disposed off, but leave
             // the request body stream open since the request might not be from our listener
-            InputStream = new MemoryStream(ContentEncoding.GetBytes(body));
+            body.Position = 0;
+            InputStream = body;
 
             _request.Body.Position = 0;  // rewind to the head so it's available in case we still need access
         }
