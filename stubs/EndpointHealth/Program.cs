@@ -9,7 +9,7 @@
 //  - A plain report is a JSON object carrying a txid. A secure payload
 //    ({"secure_payload":{"base64_payload_data":...,"signatures":{"user_signature":...,
 //    "computer_signature":...}}}) carries such a report as Base64 of its UTF-8 bytes, signed by
-//    TpmService.SignData: ECDSA P-256 over SHA-256(SHA-256(bytes)), ASN.1 DER, in Base64.
+//    TpmService.SignData: ECDSA P-256 over SHA-256(bytes), ASN.1 DER, in Base64.
 //    A registration payload (one with computer_public_key) is checked against the PEM keys inside
 //    it, which are then remembered by its compkey; any other signed payload is checked against the
 //    keys remembered for its compkey.
@@ -213,13 +213,12 @@ static bool IsEcdsaKey(string pem)
     }
 }
 
-// TpmService.SignData hashes the data, has the TPM hash that digest again, and signs the result.
+// TpmService.SignData signs the SHA-256 digest of the data.
 static bool Verify(string publicKeyPem, byte[] data, byte[] signature)
 {
     using var key = ECDsa.Create();
     key.ImportFromPem(publicKeyPem);
-    byte[] digest = SHA256.HashData(SHA256.HashData(data));
-    return key.VerifyHash(digest, signature, DSASignatureFormat.Rfc3279DerSequence);
+    return key.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
 }
 
 // Issues this run's server certificate from the stand-in CA, in memory: the names the client may

@@ -51,7 +51,6 @@ public class TpmHandle
     }
 
     public static TpmHandle RhOwner => new TpmHandle(0x40000001);
-    public static TpmHandle RhNull => new TpmHandle(0x40000007);
 }
 
 /// <summary>An authorization value; converts to its bytes.</summary>

@@ -360,8 +360,8 @@ namespace ObmeLia.Health
         /// <returns>String containing filtered data.</returns>
         public string GetNonIdentifyingHealthCheckData()
         {
-            // SecurityAgents is enumerated here without a null check. Records built by the
-            // unknown-health constructor never set it.
+            // Records built by the plain or unknown-health constructor never set SecurityAgents,
+            // so a null list is shown as an empty one.
             string data = $"Password Check = {this.IsPasswordSet} \r\n" +
                 $"Encryption Check = {this.IsEncryptionEnabled} \r\n" +
                 $"Firewall Check = {this.IsFirewallEnabled} \r\n" +
@@ -371,7 +371,7 @@ namespace ObmeLia.Health
                 $"OS Edition = {OSEdition}\r\n" +
                 $"OS Version = {OSVersionHumanReadable}\r\n" +
                 $"OS Build Version = {OSBuildVersion}\r\n" +
-                $"DHA Security Agents = [\r\n{string.Join("\r\n", SecurityAgents.Select(sa => sa.ToString()))}\r\n]\r\n" +
+                $"DHA Security Agents = [\r\n{string.Join("\r\n", (SecurityAgents ?? []).Select(sa => sa.ToString()))}\r\n]\r\n" +
                 $"Supports Hardware Security (has valid TPM) = {this.SupportsHardwareSecurity}";
 
                 return data;

@@ -665,6 +665,11 @@ namespace ObmeLia.Health
                 // get signature for data and send report
                 logger.Debug("sending signed health payload");
                 DeviceHealthReportResult postHealthPayloadResult = await ReportSecureHealthPayload(requestUri, securePayload);
+                if (!postHealthPayloadResult.Success)
+                {
+                    // A failed post clears the compkey too, as the catch below does for errors.
+                    unsignedHealthData.ComputerKey = null;
+                }
                 return postHealthPayloadResult;
             }
             catch (Exception ex)

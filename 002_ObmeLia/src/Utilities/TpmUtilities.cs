@@ -73,8 +73,8 @@ namespace ObmeLia.Utilities
 
         /// <summary>
         /// Makes an unsigned big-endian value a valid DER INTEGER. A top bit of 1, e.g. 0x80..,
-        /// gets a 0x00 prefix so it stays positive; a needless leading 0x00, e.g. 00 7F.., is
-        /// dropped. Only one byte is added or removed.
+        /// gets a 0x00 prefix so it stays positive; each needless leading 0x00, e.g. 00 7F.., is
+        /// dropped. At most one byte is added.
         /// </summary>
         public static byte[] GetSignatureWithCorrectPadding(byte[] originalSignature)
         {
@@ -89,11 +89,11 @@ namespace ObmeLia.Utilities
                 Array.Copy(originalSignature, 0, newSignature, 1, originalSignature.Length); // Add 0 to pad
                 return newSignature;
             }
-            else if (originalSignature[0] == 0 && !IsBitSet(originalSignature[1], 7))
+            else if (originalSignature.Length > 1 && originalSignature[0] == 0 && !IsBitSet(originalSignature[1], 7))
             {
                 var newSignature = new byte[originalSignature.Length - 1]; // Remove leading 0 as it is not needed for unsigned integers
                 Array.Copy(originalSignature, 1, newSignature, 0, newSignature.Length);
-                return newSignature;
+                return GetSignatureWithCorrectPadding(newSignature);
             }
 
             return originalSignature;

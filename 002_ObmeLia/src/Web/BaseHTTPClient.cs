@@ -183,7 +183,7 @@ namespace ObmeLia.Web
             // the caller.
             try
             {
-                response = await HttpClient.SendAsync(request);
+                response = await HttpClient.SendAsync(request, token ?? CancellationToken.None);
             }
             catch (HttpRequestException ex)
             {

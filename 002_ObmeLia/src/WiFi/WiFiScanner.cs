@@ -44,6 +44,8 @@ namespace ObmeLia.WiFi
 
         public void Stop()
         {
+            // Unsubscribed, so a scan still running when Stop is called schedules no further scan.
+            Timer.Elapsed -= OnElapsedTime;
             Timer.Stop();
         }
 

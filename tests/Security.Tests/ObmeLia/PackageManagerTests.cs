@@ -9,6 +9,7 @@ public class PackageManagerTests
 
     [Theory]
     [InlineData("Package: libc6\nStatus: install ok installed\nVersion: 2.36-9+deb12u4\nDepends: libgcc-s1\n", "2.36")]
+    [InlineData("Package: libc6\nVersion: 1:2.36-9\n", "2.36")]
     [InlineData("Package: weird\nVersion: beta-2\n", "beta-2")]
     [InlineData("Package: virtual\nStatus: install ok installed\n", "")]
     public void AptVersionIsTheLeadingNumericPart(string dpkgStatus, string expected)
@@ -23,7 +24,7 @@ public class PackageManagerTests
     [InlineData("diversion by dash from: /bin/sh\n", null)]
     public void AptPackageIsTheNameBeforeTheFirstColon(string dpkgSearch, string expected)
     {
-        var apt = new AptPackageManagerService(new FakeProcessService("dpkg -S /usr/bin/x", dpkgSearch));
+        var apt = new AptPackageManagerService(new FakeProcessService("dpkg -S \"/usr/bin/x\"", dpkgSearch));
 
         Assert.Equal(expected, apt.GetPackageFromPackageFile("/usr/bin/x"));
     }
@@ -50,7 +51,7 @@ public class PackageManagerTests
     public void FailedQueriesGiveNull()
     {
         Assert.Null(new AptPackageManagerService(new FakeProcessService("dpkg -s x", null, NotInstalled)).GetVersionFromPackage("x"));
-        Assert.Null(new AptPackageManagerService(new FakeProcessService("dpkg -S /x", null, NotInstalled)).GetPackageFromPackageFile("/x"));
+        Assert.Null(new AptPackageManagerService(new FakeProcessService("dpkg -S \"/x\"", null, NotInstalled)).GetPackageFromPackageFile("/x"));
         Assert.Null(new RpmPackageManagerService(new FakeProcessService("rpm -qi \"x\"", null, NotInstalled)).GetVersionFromPackage("x"));
         Assert.Null(new RpmPackageManagerService(new FakeProcessService("rpm -q --whatprovides \"/x\"", null, NotInstalled)).GetPackageFromPackageFile("/x"));
     }

@@ -43,12 +43,12 @@ public sealed class RegistrationTests : IDisposable
         Directory.Delete(temp, true);
     }
 
-    /// <summary>Checks a Base64 DER signature over SHA-256(SHA-256(payload)), as the service verifies it.</summary>
+    /// <summary>Checks a Base64 DER ECDSA signature over SHA-256(payload), as any verifier of the data does.</summary>
     private static bool Verifies(string pem, string signatureBase64)
     {
         using var key = ECDsa.Create();
         key.ImportFromPem(pem);
-        return key.VerifyHash(SHA256.HashData(SHA256.HashData(Payload)), Convert.FromBase64String(signatureBase64),
+        return key.VerifyData(Payload, Convert.FromBase64String(signatureBase64), HashAlgorithmName.SHA256,
             DSASignatureFormat.Rfc3279DerSequence);
     }
 

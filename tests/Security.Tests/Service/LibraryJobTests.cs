@@ -35,11 +35,21 @@ public class LibraryJobTests(ServiceFixture fixture)
             var signed = await reporter.SignAndReportHealthData(new Uri(fixture.StandInUrl("/signed")), new HealthCheckData(txid), akey, ukey);
             Assert.True(signed.Success);
             Assert.Contains($"POST /signed -> 200 signed report accepted for compkey {compkey}", (await fixture.Arrival(txid)).Post);
+
+            var refused = new HealthCheckData(Guid.NewGuid().ToString());
+            Assert.False((await reporter.SignAndReportHealthData(new Uri(fixture.StandInUrl("/refuse/signed")), refused, akey, ukey)).Success);
+            Assert.Null(refused.ComputerKey);
         }
         finally
         {
             Environment.SetEnvironmentVariable("TPM2LIB_STANDIN_SEED", previousSeed);
         }
+    }
+
+    [Fact]
+    public void Non_identifying_summary_of_a_record_without_agents_lists_none()
+    {
+        Assert.Contains("DHA Security Agents = [\r\n\r\n]", new HealthCheckData(Guid.NewGuid().ToString()).GetNonIdentifyingHealthCheckData());
     }
 
     [Fact]

@@ -95,20 +95,26 @@ namespace ObmeLia.Utilities.Services
 
             // Create returns the private part only in wrapped form, and the key is not loaded
             // here; LoadKey has to be called before it can be used.
-            var createProofSig = tpm.Create(primaryStorageHandle,
-                                     new SensitiveCreate((byte[])hostData, null),
-                                     signingTemplate,
-                                     null,
-                                     new PcrSelection[0],
-                                     out var publicBlob,
-                                     out var creationData,
-                                     out var digest,
-                                     out var ticket);
-            // The primary is flushed here because only the returned blobs are needed after this
-            // point.
-            tpm.SafeFlushContext(primaryStorageHandle); // Flush SRK just like in TSS.MSR samples
+            try
+            {
+                var createProofSig = tpm.Create(primaryStorageHandle,
+                                         new SensitiveCreate((byte[])hostData, null),
+                                         signingTemplate,
+                                         null,
+                                         new PcrSelection[0],
+                                         out var publicBlob,
+                                         out var creationData,
+                                         out var digest,
+                                         out var ticket);
 
-            return (publicBlob, createProofSig);
+                return (publicBlob, createProofSig);
+            }
+            finally
+            {
+                // The primary is flushed here, also when Create throws, because only the returned
+                // blobs are needed after this point.
+                tpm.SafeFlushContext(primaryStorageHandle); // Flush SRK just like in TSS.MSR samples
+            }
         }
 
         /// <summary>
@@ -142,18 +148,24 @@ namespace ObmeLia.Utilities.Services
                                                 rsaParams,
                                                 rsaPublicId);
 
-            var createProofEnc = tpm.Create(primaryStorageHandle,
-                                     new SensitiveCreate((byte[])hostData, null),
-                                     encryptionTemplate,
-                                     null,
-                                     new PcrSelection[0],
-                                     out var publicBlob,
-                                     out var creationData,
-                                     out var digest,
-                                     out var ticket);
-            tpm.SafeFlushContext(primaryStorageHandle); // Flush SRK just like in TSS.MSR samples
+            try
+            {
+                var createProofEnc = tpm.Create(primaryStorageHandle,
+                                         new SensitiveCreate((byte[])hostData, null),
+                                         encryptionTemplate,
+                                         null,
+                                         new PcrSelection[0],
+                                         out var publicBlob,
+                                         out var creationData,
+                                         out var digest,
+                                         out var ticket);
 
-            return (publicBlob, createProofEnc);
+                return (publicBlob, createProofEnc);
+            }
+            finally
+            {
+                tpm.SafeFlushContext(primaryStorageHandle); // Flush SRK just like in TSS.MSR samples
+            }
         }
 
         /// <summary>
@@ -172,11 +184,17 @@ namespace ObmeLia.Utilities.Services
             var publicBlob = Marshaller.FromTpmRepresentation<TpmPublic>(publicKeyBytes);
 
             var primaryStorageHandle = GetPrimaryStorageKey(tpm);
-            // The returned handle is transient and stays loaded until the caller flushes it.
-            var keyHandle = tpm.Load(primaryStorageHandle, privateData, publicBlob);
-            tpm.SafeFlushContext(primaryStorageHandle); // Flush SRK just like in TSS.MSR samples
+            try
+            {
+                // The returned handle is transient and stays loaded until the caller flushes it.
+                var keyHandle = tpm.Load(primaryStorageHandle, privateData, publicBlob);
 
-            return keyHandle;
+                return keyHandle;
+            }
+            finally
+            {
+                tpm.SafeFlushContext(primaryStorageHandle); // Flush SRK just like in TSS.MSR samples
+            }
         }
 
         /// <summary>
@@ -204,16 +222,9 @@ namespace ObmeLia.Utilities.Services
             // Hash and then sign
             var hashToBeSigned = TpmHash.FromData(HashingAlgorithm, dataToSign);
 
-            // The TPM computes the digest itself so that it has a digest of a known size for the
-            // Sign call.
-            var hashedData = tpm.Hash(hashToBeSigned,
-                                      HashingAlgorithm,
-                                      RhNull,
-                                      out var validationHashCheck);
-
             // The key template is unrestricted, so a null hash check ticket is accepted.
             var signature = tpm.Sign(signingKeyHandle,
-                                     hashedData,
+                                     hashToBeSigned,
                                      null,
                                      TpmHashCheck.Null());
 

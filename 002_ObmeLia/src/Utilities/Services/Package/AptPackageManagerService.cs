@@ -34,7 +34,7 @@ namespace ObmeLia.Utilities.Services.Package
             {
                 // dpkg -S prints "package: path"; the regex takes the package name that comes
                 // before the first colon.
-                var commandOutput = processService.RunCommandGetOutput("dpkg", $"-S {packageFilePath}", true).Trim();
+                var commandOutput = processService.RunCommandGetOutput("dpkg", $"-S \"{packageFilePath}\"", true).Trim();
                 
                 // Debian package names start with an alphanumeric character and can include +, -
                 // and . after it.
@@ -74,9 +74,9 @@ namespace ObmeLia.Utilities.Services.Package
                     return "";
                 }
 
-                // Only the leading numeric part is kept, so "1:2.3" gives "1" and "2.34-1ubuntu1"
-                // gives "2.34".
-                var pattern = @"^(\d+(\.\d+)*)";
+                // An epoch such as "1:" is skipped and only the leading numeric part is kept, so
+                // "1:2.3" gives "2.3" and "2.34-1ubuntu1" gives "2.34".
+                var pattern = @"^(?:\d+:)?(\d+(\.\d+)*)";
 
                 var match = Regex.Match(versionString, pattern);
                 if (match.Success)

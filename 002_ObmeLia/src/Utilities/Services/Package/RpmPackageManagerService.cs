@@ -58,9 +58,8 @@ namespace ObmeLia.Utilities.Services.Package
             {
                 var packageInfo = processService.RunCommandGetOutput("rpm", $"-qi \"{package}\"", true)
                     .Split('\n');
-                // The capture needs at least two characters, so a one-digit version such as "5"
-                // does not match and gives null.
-                var pattern = @"^Version\s*:\s*([0-9][0-9.]+)";
+                // The capture starts with a digit, so a one-digit version such as "5" matches too.
+                var pattern = @"^Version\s*:\s*([0-9][0-9.]*)";
                 var version = packageInfo.Select(line => { return Regex.Match(line, pattern); })
                     .FirstOrDefault(m => m.Success);
                 if (version != null)
