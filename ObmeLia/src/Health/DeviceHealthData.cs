@@ -362,7 +362,7 @@ namespace ObmeLia.Health
         {
             // Records built by the plain or unknown-health constructor never set SecurityAgents,
             // so a null list is shown as an empty one.
-            string data = $"Password Check = {this.IsPasswordSet} \r\n" +
+            return $"Password Check = {this.IsPasswordSet} \r\n" +
                 $"Encryption Check = {this.IsEncryptionEnabled} \r\n" +
                 $"Firewall Check = {this.IsFirewallEnabled} \r\n" +
                 $"Is Virtual Machine = {this.IsVirtualMachine} \r\n" +
@@ -373,8 +373,6 @@ namespace ObmeLia.Health
                 $"OS Build Version = {OSBuildVersion}\r\n" +
                 $"DHA Security Agents = [\r\n{string.Join("\r\n", (SecurityAgents ?? []).Select(sa => sa.ToString()))}\r\n]\r\n" +
                 $"Supports Hardware Security (has valid TPM) = {this.SupportsHardwareSecurity}";
-
-                return data;
         }
     }
 
@@ -532,7 +530,7 @@ namespace ObmeLia.Health
             this.RetryCount++;
             // RetryCount is incremented after the report, so a report is sent even on the tick
             // that reaches the limit. Ticks 1 to 11 each send one record.
-            if (this.RetryCount >= 11)
+            if (this.RetryCount >= Constants.HealthRetry.MaximumRetries)
             {
                 logger.Debug("Maximum retry count reached, stopping retries.");
                 // Only disables the timer. The handler stays attached, and re-enabling the timer
@@ -654,8 +652,8 @@ namespace ObmeLia.Health
         {
             return $"{DisplayName}, " +
                 $"Provider: [ {string.Join(",", Provider.Select(p => p.ToString()))} ], " +
-                $"Product State: {ProductState.ToString()}, " +
-                $"Signature Status: {SignatureStatus.ToString()}, " +
+                $"Product State: {ProductState}, " +
+                $"Signature Status: {SignatureStatus}, " +
                 $"Version: {Version}, " +
                 $"Instance Guid: {InstanceGuid}";
         }

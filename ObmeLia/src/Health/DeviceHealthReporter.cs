@@ -135,7 +135,7 @@ namespace ObmeLia.Health
                     data.ValnovanClientVersion = healthInformationService.GetApplicationVersion();
 
                     // hold a list of errors that were encountered during data collection
-                    List<string> errors = new List<string> { };
+                    List<string> errors = new List<string>();
 
                     // collect operating system information
                     using (ThresholdTimer timer = new ThresholdTimer(logger, "OS version", timeElapsed))
@@ -648,8 +648,7 @@ namespace ObmeLia.Health
                 logger.Debug("retrieving compkey");
                 // The computer key is written into the caller's report object, so the caller sees
                 // it after success.
-                string compkey = await rpcClientService.GetComputerKey(akey);
-                unsignedHealthData.ComputerKey = compkey;
+                unsignedHealthData.ComputerKey = await rpcClientService.GetComputerKey(akey);
 
                 string json = serializeService.WriteObjectToString(unsignedHealthData);
                 // The exact UTF-8 bytes that are signed are the ones Base64-encoded and sent, so
@@ -774,7 +773,7 @@ namespace ObmeLia.Health
                 logger.Debug($"sending health report data to {requestUri}");
                 response = await valnovanRequestService.PostJson(requestUri, payload);
                 string responseDescription = $"Got response: {(int)response.StatusCode} '{response.ReasonPhrase}'";
-                if (response.IsSuccessStatusCode == true)
+                if (response.IsSuccessStatusCode)
                 {
                     logger.Debug(responseDescription);
                 }

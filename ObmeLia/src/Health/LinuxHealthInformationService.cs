@@ -400,7 +400,7 @@ namespace ObmeLia.Health
         /// <returns></returns>
         public int? GetWiFiFingerprintAgeSeconds()
         {
-            // If WifLastUpdated value is null, return null
+            // If WiFiFingerprintLastUpdated is null, return null
             if (healthDataCache.WiFiFingerprintLastUpdated == null)
             {
                 return null;

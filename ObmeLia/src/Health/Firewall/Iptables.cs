@@ -28,13 +28,13 @@ public class Iptables : IFirewall {
             var iptablesOut = processService.RunCommandGetOutput("iptables", "-S", true);
             // Lines are trimmed so a trailing carriage return or space cannot defeat the exact
             // match below; null output becomes an empty array and yields false.
-            var iptables = iptablesOut?.Split('\n', StringSplitOptions.TrimEntries) ?? Array.Empty<string>();
+            var lines = iptablesOut?.Split('\n', StringSplitOptions.TrimEntries) ?? Array.Empty<string>();
 
             // This is an exact whole-line match, so "-P INPUT REJECT" or extra text on the line
             // does not count as enabled.
-            var rules = iptables.Contains("-P INPUT DROP");
-            logger.Debug("iptables is " + (rules ? "" : "not ") + "enabled");
-            return rules;
+            var enabled = lines.Contains("-P INPUT DROP");
+            logger.Debug("iptables is " + (enabled ? "" : "not ") + "enabled");
+            return enabled;
         }
         catch (Win32Exception ex) {
             logger.Debug("iptables not present. skipping check");

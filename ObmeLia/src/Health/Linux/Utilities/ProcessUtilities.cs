@@ -32,14 +32,14 @@ namespace ObmeLia.Health.Linux.Utilities
                 process.Start();
                 // Output is read to the end before waiting, so a process that fills the pipe
                 // buffer cannot deadlock against WaitForExit.
-                string Output = process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 exitCode = process.ExitCode;
 
-                if (Output == null)
-                    Output = "";
+                if (output == null)
+                    output = "";
 
-                return Output;
+                return output;
             }
         }
 
