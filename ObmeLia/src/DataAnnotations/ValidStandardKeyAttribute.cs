@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using ObmeLia.Configuration;
 
 namespace ObmeLia.DataAnnotations
 {
@@ -8,7 +9,7 @@ namespace ObmeLia.DataAnnotations
         /// Exactly 20 uppercase letters or digits. Null or empty passes, as with any
         /// RegularExpressionAttribute.
         /// </summary>
-        public ValidStandardKeyAttribute() : base("^[A-Z0-9]{20}$")
+        public ValidStandardKeyAttribute() : base(Constants.Keys.ValidStandardKeyRegex)
         { }
     }
 }

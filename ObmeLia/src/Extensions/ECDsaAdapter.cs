@@ -22,7 +22,7 @@ public class ECDsaAdapter: IECDsa
                 CngProvider.MicrosoftSoftwareKeyStorageProvider,
                 CngKeyOpenOptions.Silent);
         }
-        catch (CryptographicException e)
+        catch (CryptographicException)
         {
             // A failure to open the per-user key falls back to the machine-wide key of the same
             // name; a failure here propagates.
@@ -50,14 +50,14 @@ public class ECDsaAdapter: IECDsa
     /// </summary>
     public byte[] SignDataAsAsn1Der(byte[] dataHash)
     {
-        var signedTmpSignature = eCDsaCng.SignData(dataHash);
+        var signature = eCDsaCng.SignData(dataHash);
 
-        var length = signedTmpSignature.Length / 2;
+        var length = signature.Length / 2;
 
-        var part1 = Globs.CopyData(signedTmpSignature, 0, length);
-        var part2 = Globs.CopyData(signedTmpSignature, length, length);
+        var signatureR = Globs.CopyData(signature, 0, length);
+        var signatureS = Globs.CopyData(signature, length, length);
 
-        return TpmUtilities.ExportByteArraySignatureAsAsn1Der(part1, part2);
+        return TpmUtilities.ExportByteArraySignatureAsAsn1Der(signatureR, signatureS);
     }
 
     public bool VerifyData(byte[] data, byte[] signature)

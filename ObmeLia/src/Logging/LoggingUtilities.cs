@@ -15,7 +15,7 @@ namespace ObmeLia.Logging
                 // Keeps the last quarter, at most six characters: 20 characters keeps 5, and under
                 // 4 keeps none, giving just "...".
                 var unredactedLength = Math.Min(6, valueLength / 4);
-                return "..." + (value.Substring(valueLength - unredactedLength));
+                return "..." + value.Substring(valueLength - unredactedLength);
             }
 
             return value;

@@ -1,3 +1,4 @@
+using ObmeLia.Configuration;
 using ObmeLia.Utilities.Services;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace ObmeLia.Tcp
 
             // Only IPv4 sessions are read, because IPv6 ones are in /proc/net/tcp6. Any bad row
             // throws, and the whole table is not built.
-            var rows = filesystemService.ReadAllLines("/proc/net/tcp").Skip(1).ToArray(); // Ignore header row.
+            var rows = filesystemService.ReadAllLines(Constants.Linux.Tcp.TablePath).Skip(1).ToArray(); // Ignore header row.
 
             Entries = new(rows.Length);
             foreach (string row in rows)

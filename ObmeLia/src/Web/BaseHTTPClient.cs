@@ -111,7 +111,7 @@ namespace ObmeLia.Web
             // reject the call if the supplied object is not serializable
             if (!payload.GetType().IsDefined(typeof(DataContractAttribute), false))
             {
-                var errorMessage = $"Supplied object does not have the [DataContract] attribute and cannot be serialized";
+                var errorMessage = "Supplied object does not have the [DataContract] attribute and cannot be serialized";
                 logger.Error(errorMessage);
                 throw new ArgumentException(errorMessage, nameof(payload));
             }
@@ -148,12 +148,12 @@ namespace ObmeLia.Web
                 throw new ArgumentException($"Invalid valnovan uri [{requestUri}]", nameof(requestUri));
             }
 
-            var t = typeof(T);
+            var responseType = typeof(T);
             // Only T itself is checked, so a subclass of a [DataContract] type without its own
             // attribute is rejected.
-            if (!t.IsDefined(typeof(DataContractAttribute), false))
+            if (!responseType.IsDefined(typeof(DataContractAttribute), false))
             {
-                var message = "Supplied type (" + t.FullName + ") does not have the [DataContract] attribute and cannot be deserialized";
+                var message = "Supplied type (" + responseType.FullName + ") does not have the [DataContract] attribute and cannot be deserialized";
                 logger.Error(message);
                 throw new ArgumentException(message, "Deserialization Type T");
             }

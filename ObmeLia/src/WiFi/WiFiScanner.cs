@@ -1,4 +1,5 @@
 using Common.Logging;
+using ObmeLia.Configuration;
 using ObmeLia.Health;
 using ObmeLia.Utilities;
 using ObmeLia.Utilities.Services;
@@ -33,8 +34,7 @@ namespace ObmeLia.WiFi
 
         public void StartBackgroundScan()
         {
-            // The first run waits 30000 ms, which is 30 s.
-            Timer.Interval = 30000;
+            Timer.Interval = Constants.WiFi.InitialScanIntervalInMillis;
             // One-shot timer; the handler re-arms it only after a scan completes, so scans never
             // overlap.
             Timer.AutoReset = false;
@@ -66,10 +66,10 @@ namespace ObmeLia.WiFi
             }
             finally
             {
-                // Stop and Start reset the countdown to the new 900000 ms (15 min) interval, which
+                // Stop and Start reset the countdown to the new scan interval, which
                 // still applies when the scan fails.
                 Timer.Stop();
-                Timer.Interval = 900000;
+                Timer.Interval = Constants.WiFi.ScanIntervalInMillis;
                 Timer.Start();
             }
         }
