@@ -18,7 +18,7 @@ public class HttpHandler : IUriHandler
 {
     private static ILog logger = LogManager.GetLogger<HttpHandler>();
 
-    public static List<string> AllActions => new() { "report" };
+    public static List<string> AllActions => new() { CommandParser.HealthReportAction };
 
     private readonly IDeviceHealthReporter DeviceHealthReporter;
 
@@ -56,7 +56,7 @@ public class HttpHandler : IUriHandler
                 var browserProcessOwner = healthReportCommand.BrowserProcessOwner;
                 var browserFilename = healthReportCommand.BrowserFilename;
                 var httpOrigin = healthReportCommand.HttpOrigin;
-                var healthDataHealthCheckData = await DeviceHealthReporter.PerformHealthCheck(
+                var healthCheckResult = await DeviceHealthReporter.PerformHealthCheck(
                             txid,
                             false,
                             healthReportCommand.CommunicationScheme,
@@ -70,10 +70,8 @@ public class HttpHandler : IUriHandler
                                       browserLabel,
                                       browserVersion,
                                       browserProcessName,
-                                      healthDataHealthCheckData);
+                                      healthCheckResult);
 
-                var akey = healthReportCommand.AKey;
-                var ukey = healthReportCommand.UKey;
                 var serviceUri = healthReportCommand.ServiceUri;
                 await DeviceHealthReporter.ReportHealthData(serviceUri, healthCheckData);
             }).ContinueWith(t => logger.Error("An unknown error occurred while reporting health", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
@@ -92,7 +90,7 @@ public class HttpHandler : IUriHandler
                     var txid = registerCommand.TransactionId.ToString();
                     // Registration always checks over plain HTTP, with no browser file or owner,
                     // whatever scheme the request arrived on.
-                    var healthDataHealthCheckData = await DeviceHealthReporter.PerformHealthCheck(txid,
+                    var healthCheckResult = await DeviceHealthReporter.PerformHealthCheck(txid,
                                                                                     false,
                                                                                     CommunicationScheme.Http,
                                                                                     registerCommand.HttpOrigin,
@@ -105,7 +103,7 @@ public class HttpHandler : IUriHandler
                                           registerCommand.BrowserLabel,
                                           registerCommand.BrowserVersion,
                                           registerCommand.BrowserProcessName,
-                                          healthDataHealthCheckData);
+                                          healthCheckResult);
                     await DeviceHealthReporter.RegisterAndReportHealthData(
                                             registerCommand.Url,
                                             healthCheckData,

@@ -39,7 +39,7 @@ public class Program
         }
         catch(Exception ex)
         {
-            logger.Error($"A fatal error occurred. Exiting...", ex);
+            logger.Error("A fatal error occurred. Exiting...", ex);
             Environment.Exit(1);
         }
     }
@@ -88,7 +88,7 @@ public class Program
             {
                 ko.ListenLocalhost(httpsPort, lo =>
                 {
-                    lo.UseHttps("/etc/opt/valnovan/devicehealth/https/lantelor.pfx");
+                    lo.UseHttps(Constants.Linux.Http.CertificatePath);
                 });
             }
             catch (CryptographicException ex)
@@ -113,8 +113,7 @@ public class Program
         app.MapControllers();        // any routes to be mapped
 
         // Handle SIGTERM
-        var lifetime = app.Lifetime;
-        lifetime.ApplicationStopping.Register(() =>
+        app.Lifetime.ApplicationStopping.Register(() =>
         {
             logger.Info("Stopping WebServer");
         });

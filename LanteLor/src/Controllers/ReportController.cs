@@ -38,7 +38,7 @@ public class ReportController : ValnovanControllerBase
 	/// Accepts a POST request to '/report' and processes the request to see if there's any device health data.
 	/// </summary>
 	[HttpPost]
-	public async Task Report()
+	public async Task SecureReport()
 	{
 		// POST goes through the route checks before the secure handler reads the report body.
 		await PerformPost(_secureReportHandler);
@@ -48,7 +48,7 @@ public class ReportController : ValnovanControllerBase
 	/// Answers a GET request to '/report' with information about the local machine.
 	/// </summary>
 	[HttpGet]
-	public async Task SecureReport()
+	public async Task Report()
 	{
 		// GET passes the same checks as POST, then the plain report handler fills in the response.
 		await PerformGet(_reportHandler);

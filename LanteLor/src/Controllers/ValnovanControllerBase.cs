@@ -7,7 +7,6 @@ using ObmeLia.Extensions;
 using ObmeLia.Utilities.Services;
 using ObmeLia.Utilities.Services.Certificates;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Primitives;
 using static ObmeLia.Communication.RouteOptions.RouteOptionMethods;
 
 namespace LanteLor.Controllers;
@@ -36,7 +35,7 @@ public abstract class ValnovanControllerBase : ControllerBase
     {
 	    await PerformRequest((_, response) =>
 	    {
-		    response.StatusCode = 204;
+		    response.StatusCode = (int)HttpStatusCode.NoContent;
 
 		    return Task.CompletedTask;
 	    });
@@ -102,16 +101,15 @@ public abstract class ValnovanControllerBase : ControllerBase
     {
 	    Response.StatusCode = response.StatusCode;
 
-	    foreach (var e in response.Headers.Keys)
+	    foreach (string key in response.Headers.Keys)
 	    {
-		    var key = (string) e;
 		    if (Response.Headers.ContainsKey(key))
 		    {
-			    Response.Headers[key] = (StringValues)response.Headers[key];
+			    Response.Headers[key] = response.Headers[key];
 		    }
 		    else
 		    {
-			    Response.Headers.Add(key, (StringValues)response.Headers[key]);
+			    Response.Headers.Add(key, response.Headers[key]);
 		    }
 	    }
 

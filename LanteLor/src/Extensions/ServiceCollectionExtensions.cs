@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using ObmeLia.Configuration;
 using ObmeLia.Utilities;
 using ObmeLia.Utilities.Services;
 using ObmeLia.Utilities.Services.Certificates;
@@ -73,7 +74,7 @@ namespace LanteLor.Extensions
                 .AddSingleton<IFilesystemService>(sp => new FilesystemService())
                 .AddSingleton<ITpmConnector>(sp => new TpmConnector())
                 .AddSingleton<ITpmService>(sp => new TpmService())
-                .AddSingleton<IKeyStorageService>(sp => new KeyStorageService("/etc/opt/valnovan/devicehealth/keys", sp.GetRequiredService<IFilesystemService>()))
+                .AddSingleton<IKeyStorageService>(sp => new KeyStorageService(Constants.Linux.Rpc.KeysPath, sp.GetRequiredService<IFilesystemService>()))
                 .AddSingleton<IECDsaConnector>(sp => new ECDsaConnector())
                 .AddSingleton<IHashingService>(sp => new HashingService())
                 .AddSingleton<IRegistrationService>(sp => new RegistrationService(sp.GetRequiredService<ITpmConnector>(),
@@ -126,7 +127,7 @@ namespace LanteLor.Extensions
             // Any embedded resource whose name contains this text, ignoring case, is treated as a
             // pinned certificate.
             var resourcePaths = assembly.GetManifestResourceNames()
-                .Where(f => f.Contains("pinnedcacerts", StringComparison.OrdinalIgnoreCase));
+                .Where(resourceName => resourceName.Contains("pinnedcacerts", StringComparison.OrdinalIgnoreCase));
 
             // Each certificate becomes the uppercase dash-separated hex of the SHA-256 of its DER
             // bytes, for example a hash starting 0x1F, 0xA0 becomes "1F-A0-..."; the server

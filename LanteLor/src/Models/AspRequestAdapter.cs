@@ -28,14 +28,14 @@ namespace LanteLor.Models
         {
             Url = new Uri(request.GetEncodedUrl());
             QueryString = new NameValueCollection();
-            foreach(var qq in request.Query)
+            foreach(var queryParameter in request.Query)
             {
-                QueryString.Add(qq.Key, qq.Value);
+                QueryString.Add(queryParameter.Key, queryParameter.Value);
             }
 
-            var connectionInfo = request.HttpContext;
-            RemoteEndPoint = new IPEndPoint(connectionInfo.Connection.RemoteIpAddress, connectionInfo.Connection.RemotePort);
-            LocalEndPoint = new IPEndPoint(connectionInfo.Connection.LocalIpAddress, connectionInfo.Connection.LocalPort);
+            var httpContext = request.HttpContext;
+            RemoteEndPoint = new IPEndPoint(httpContext.Connection.RemoteIpAddress, httpContext.Connection.RemotePort);
+            LocalEndPoint = new IPEndPoint(httpContext.Connection.LocalIpAddress, httpContext.Connection.LocalPort);
             ContentType = request.ContentType;
             // The charset of the Content-Type header, as HttpListenerRequest gives it; without one,
             // or with one that is not a registered encoding name, the platform default is used.
@@ -44,9 +44,9 @@ namespace LanteLor.Models
             InputStream = new MemoryStream();
 
             Headers = new NameValueCollection();
-            foreach(var rh in request.Headers)
+            foreach(var header in request.Headers)
             {
-                Headers.Add(rh.Key, rh.Value);
+                Headers.Add(header.Key, header.Value);
             }
 
             _request = request;
