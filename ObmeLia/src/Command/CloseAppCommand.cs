@@ -20,7 +20,7 @@ namespace ObmeLia.Command
         {
             CallingProcessFileName = callingProcessFileName;
             // The long is cast to int without a check, so values above int.MaxValue wrap around.
-            CloseCommandInterval = (int)(closeCommandInterval != null ? closeCommandInterval : Constants.CloseAppRetry.IntervalInMillis);
+            CloseCommandInterval = (int)(closeCommandInterval ?? Constants.CloseAppRetry.IntervalInMillis);
         }
     }
 }

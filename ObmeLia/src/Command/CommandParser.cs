@@ -99,8 +99,7 @@ namespace ObmeLia.Command
             // The true argument validates every property attribute, not only [Required].
             ValidationContext validationContext = new ValidationContext(request);
             List<ValidationResult> validationResults = new List<ValidationResult>();
-            bool valid = Validator.TryValidateObject(request, validationContext, validationResults, true);
-            if (!valid)
+            if (!Validator.TryValidateObject(request, validationContext, validationResults, true))
             {
                 throw new ArgumentException("At least one property failed validation");
             }
@@ -144,7 +143,7 @@ namespace ObmeLia.Command
             }
             catch (Exception e)
             {
-                throw new ArgumentException("Status Uri provided is not valid" + ("\nMessage: " + e.Message), "launchUri.statusUri", e);
+                throw new ArgumentException("Status Uri provided is not valid\nMessage: " + e.Message, "launchUri.statusUri", e);
             }
 
             if (statusUri == null)
@@ -172,8 +171,8 @@ namespace ObmeLia.Command
             string txidString = queryParameters[TransactionIDKey];
             string healthReportUriString = queryParameters[ServiceUriKey];
             // A missing akey or ukey becomes an empty string, not null.
-            string akey = queryParameters[AKeyParamName] != null ? queryParameters[AKeyParamName] : "";
-            string ukey = queryParameters[UKeyParamName] != null ? queryParameters[UKeyParamName] : "";
+            string akey = queryParameters[AKeyParamName] ?? "";
+            string ukey = queryParameters[UKeyParamName] ?? "";
             string desktopSessionKey = queryParameters[DesktopSessionKey];
             string regenDesktopSessionStr = queryParameters[RegenDesktopSession];
 

@@ -14,13 +14,13 @@ public class CommunicationScheme
     /// The custom URL scheme maps to Uri; any other string, including a differently cased one,
     /// gives null.
     /// </summary>
-    public static CommunicationScheme? FromString(string str)
+    public static CommunicationScheme? FromString(string scheme)
     {
-        return str switch
+        return scheme switch
         {
             "https" => Https,
             "http" => Http,
-            "com-melmerex-devicehealth" => Uri,
+            Configuration.Constants.LanteLorUriScheme => Uri,
             _ => null,
         };
     }

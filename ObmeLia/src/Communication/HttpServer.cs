@@ -121,13 +121,13 @@ public class HttpServer
         {
             if (request.Url.Segments.Count() < 2)
             {
-                throw new HttpListenerException(404, "insufficient segment count");
+                throw new HttpListenerException((int)HttpStatusCode.NotFound, "insufficient segment count");
             }
 
             var handler = GetRouteHandler(request.Url.Segments[1], request.HttpMethod);
             if (handler == null)
             {
-                throw new HttpListenerException(404, "missing handler");
+                throw new HttpListenerException((int)HttpStatusCode.NotFound, "missing handler");
             }
 
             var routeOptions = handler.RouteOptions;
@@ -155,7 +155,7 @@ public class HttpServer
                 }
                 else
                 {
-                    throw new HttpListenerException(404, "GET handler not found");
+                    throw new HttpListenerException((int)HttpStatusCode.NotFound, "GET handler not found");
                 }
             }
             else if (request.HttpMethod == HttpMethod.Post.Method)
@@ -166,7 +166,7 @@ public class HttpServer
                 }
                 else
                 {
-                    throw new HttpListenerException(404, "POST handler not found");
+                    throw new HttpListenerException((int)HttpStatusCode.NotFound, "POST handler not found");
                 }
             }
         }
@@ -186,12 +186,12 @@ public class HttpServer
         {
             try
             {
-                logger.Debug($"Closing connection");
+                logger.Debug("Closing connection");
                 response.Close();
             } 
             catch (Exception ex)
             {
-                logger.Info($"Exception while closing connection. Connection was likely already closed", ex);
+                logger.Info("Exception while closing connection. Connection was likely already closed", ex);
             }
         }
     }
@@ -247,9 +247,9 @@ public class HttpServer
         Task.Factory.StartNew(Serve);
 
     }
-    private string FullPrefixFromPath(int port, string p)
+    private string FullPrefixFromPath(int port, string routeName)
     {
-        return $"{host}:{port}/{p}/";
+        return $"{host}:{port}/{routeName}/";
     }
 
     public void Stop()
@@ -275,7 +275,7 @@ public class HttpServer
             .Where(r =>
                 r.RouteName == trimmedPath &&
                 (string.Equals(r.HttpMethod, method, StringComparison.OrdinalIgnoreCase) ||
-                 string.Equals(method, "OPTIONS", StringComparison.OrdinalIgnoreCase)
+                 string.Equals(method, HttpMethod.Options.Method, StringComparison.OrdinalIgnoreCase)
                 ))
             .Select(h => h.Handler)
             .FirstOrDefault();

@@ -69,27 +69,27 @@ public class SourceProcessInfo
             {
                 var browserLabel = BrowserLabel.FromProcessName(CallingProcessName);
 
-                parameters.Add("browser_label", browserLabel.Value);
+                parameters.Add(Configuration.Constants.ProcessDetection.BrowserLabel, browserLabel.Value);
                 // The process name is left out for this process name, though its label and other
                 // fields are still sent.
                 if (CallingProcessName != "Microsoft.AAD.BrokerPlugin")
                 {
-                    parameters.Add("browser_process_name", CallingProcessName);
+                    parameters.Add(Configuration.Constants.ProcessDetection.BrowserProcessName, CallingProcessName);
                 }
 
                 if (!string.IsNullOrEmpty(CallingProcessVersion))
                 {
-                    parameters.Add("browser_version", CallingProcessVersion);
+                    parameters.Add(Configuration.Constants.ProcessDetection.BrowserVersion, CallingProcessVersion);
                 }
 
                 if (!string.IsNullOrEmpty(CallingProcessFileName))
                 {
-                    parameters.Add("process_file_name", CallingProcessFileName);
+                    parameters.Add(Configuration.Constants.ProcessDetection.ProcessFileName, CallingProcessFileName);
                 }
 
                 if (!string.IsNullOrEmpty(CallingProcess?.ProcessOwner))
                 {
-                    parameters.Add("browser_process_owner", CallingProcess.ProcessOwner);
+                    parameters.Add(Configuration.Constants.ProcessDetection.BrowserProcessOwner, CallingProcess.ProcessOwner);
                 }
             }
             return parameters;

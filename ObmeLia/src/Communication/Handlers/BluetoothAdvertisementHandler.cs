@@ -39,7 +39,7 @@ namespace ObmeLia.Communication.Handlers
 
             if (await handler.HandleCommand(command))
             {
-                response.StatusCode = 204;
+                response.StatusCode = (int)HttpStatusCode.NoContent;
 
                 logger.Info($"request uri handled, responding {response.StatusCode} [{request.Url}]");
             }

@@ -1,4 +1,5 @@
 using Common.Logging;
+using ObmeLia.Command;
 using ObmeLia.Communication.RouteOptions;
 using ObmeLia.Extensions;
 using System.Net;
@@ -36,7 +37,7 @@ namespace ObmeLia.Communication.Handlers
 
         public async Task Get(IHttpListenerRequest request, IHttpListenerResponse response)
         {
-            string? featureId = request.QueryString["fid"];
+            string? featureId = request.QueryString[CommandParser.FeatureIDUriKey];
             // The match is exact and case-sensitive, because List.Contains uses ordinal string
             // equality.
             bool success = featureId != null && supportedFeatures.Contains(featureId);

@@ -42,8 +42,8 @@ namespace ObmeLia.Communication.Handlers
         {
             try
             {
-                using var stream = new System.IO.StreamReader(request.InputStream, request.ContentEncoding);
-                return stream.ReadToEnd();
+                using var reader = new System.IO.StreamReader(request.InputStream, request.ContentEncoding);
+                return reader.ReadToEnd();
             }
             catch (Exception)
             {

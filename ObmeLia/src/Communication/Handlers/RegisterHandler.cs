@@ -58,9 +58,9 @@ namespace ObmeLia.Communication.Handlers
                 try
                 {
                     var browserInfo = new SourceProcessInfo(this.connectionService, this.processInfoService, this.processService, remotePort, localPort).Params;
-                    label = browserInfo["browser_label"];
-                    version = browserInfo["browser_version"];
-                    processName = browserInfo["browser_process_name"];
+                    label = browserInfo[Configuration.Constants.ProcessDetection.BrowserLabel];
+                    version = browserInfo[Configuration.Constants.ProcessDetection.BrowserVersion];
+                    processName = browserInfo[Configuration.Constants.ProcessDetection.BrowserProcessName];
                 }
                 catch (Exception exception)
                 {

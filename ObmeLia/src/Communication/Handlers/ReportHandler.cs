@@ -63,18 +63,16 @@ namespace ObmeLia.Communication.Handlers
             var origin = WebUtilities.GetEffectiveRequestOrigin(request, logger);
             // Add throws if the process-info dictionary already holds "http_origin", so that key
             // must not come from the lookup.
-            browserInfo.Add("http_origin", origin);
+            browserInfo.Add(Configuration.Constants.RequestValidation.HttpOrigin, origin);
 
             // ***legacy key***
             // inspect the request uri and remove the 'akey' and 'ukey' parameters from it before we send the information to the client.
-            var legacyKeys = new[] { "akey", "ukey" };
+            var legacyKeys = new[] { Configuration.Constants.PayloadSigning.AKeyParamName, Configuration.Constants.PayloadSigning.UKeyParamName };
             // Only the copy passed to the handler loses these parameters; the log line below still
             // uses request.Url.
             var uri = request.Url.DropQueryParameters(legacyKeys);
 
-            bool uriHandled = await this.handler.HandleUri(uri, browserInfo);
-
-            if (uriHandled)
+            if (await this.handler.HandleUri(uri, browserInfo))
             {
                 response.StatusCode = (int)HttpStatusCode.NoContent;
 

@@ -60,11 +60,11 @@ namespace ObmeLia.Communication.Handlers
                     // Each property is looked up separately, so one missing key only nulls that
                     // field and logs a warning, unlike RegisterHandler where a missing key loses
                     // all fields.
-                    label = TryGetBrowserProperty(browserInfo, "browser_label");
-                    version = TryGetBrowserProperty(browserInfo, "browser_version");
-                    processName = TryGetBrowserProperty(browserInfo, "browser_process_name");
-                    processOwner = TryGetBrowserProperty(browserInfo, "browser_process_owner");
-                    processFilename = TryGetBrowserProperty(browserInfo, "process_file_name");
+                    label = TryGetBrowserProperty(browserInfo, Configuration.Constants.ProcessDetection.BrowserLabel);
+                    version = TryGetBrowserProperty(browserInfo, Configuration.Constants.ProcessDetection.BrowserVersion);
+                    processName = TryGetBrowserProperty(browserInfo, Configuration.Constants.ProcessDetection.BrowserProcessName);
+                    processOwner = TryGetBrowserProperty(browserInfo, Configuration.Constants.ProcessDetection.BrowserProcessOwner);
+                    processFilename = TryGetBrowserProperty(browserInfo, Configuration.Constants.ProcessDetection.ProcessFileName);
                 }
                 catch (Exception exception)
                 {

@@ -33,7 +33,7 @@ namespace ObmeLia.Communication.Handlers
         {
             if (await this.handler.HandleUri(request.Url, null))
             {
-                response.StatusCode = 204;
+                response.StatusCode = (int)HttpStatusCode.NoContent;
 
                 logger.Info($"request uri handled, responding {response.StatusCode} [{request.Url}]");
             }

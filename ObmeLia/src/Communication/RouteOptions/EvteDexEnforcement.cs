@@ -44,7 +44,7 @@ public class EvteDexEnforcement : IRouteOptionEnforcement {
             }
         }
         catch {
-            throw new HttpListenerException(403, $"Invalid origin {origin}");
+            throw new HttpListenerException((int)HttpStatusCode.Forbidden, $"Invalid origin {origin}");
         }
     }
 }

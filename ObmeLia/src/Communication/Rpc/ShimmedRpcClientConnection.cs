@@ -33,10 +33,10 @@ namespace ObmeLia.Communication.Rpc
         public Task Send<T>(T message) where T : class
         {
             // A later Send replaces the stored request, so only the last request sent is handled.
-            var r = message as TRequest;
-            if (r != null)
+            var request = message as TRequest;
+            if (request != null)
             {
-                _request = r;
+                _request = request;
                 return Task.CompletedTask;
             }
             throw new InvalidOperationException("Error: Client.Send() was called with unexpected parameter");
@@ -48,7 +48,7 @@ namespace ObmeLia.Communication.Rpc
             // rejected.
             if (typeof (T) != typeof (TResponse))
             {
-                throw new InvalidOperationException($"Error: Client.Receive() was called with unexpected parameter");
+                throw new InvalidOperationException("Error: Client.Receive() was called with unexpected parameter");
             }
 
             // If Send was never called the request is null, and the server shim's Receive then
@@ -84,10 +84,10 @@ namespace ObmeLia.Communication.Rpc
             IRpcConnection connection = null;
             switch (pipeName)
             {
-                case "com.melmerex.dha.register":
+                case Configuration.Constants.NamedPipes.RegisterPipeName:
                     connection = new ShimmedRpcClientConnection<RegisterRequest, RegisterResponse>(new RegisterHandler(_registrationService));
                     break;
-                case "com.melmerex.dha.sign_payload":
+                case Configuration.Constants.NamedPipes.SignPayloadPipeName:
                     connection = new ShimmedRpcClientConnection<SignPayloadRequest, SignPayloadResponse>(new SignPayloadHandler(_registrationService));
                     break;
                 case GetComputerKeyHandler.PipeName:

@@ -1,5 +1,6 @@
 using Common.Logging;
 using ObmeLia.Communication.Rpc;
+using ObmeLia.Configuration;
 using ObmeLia.Communication.Rpc.Messages;
 using ObmeLia.Health;
 using ObmeLia.Logging;
@@ -23,7 +24,7 @@ namespace ObmeLia.Utilities.Services
         /// </summary>
         public async Task<(string userPublicKey, string computerPublicKey)> Register(string akey, string ukey, string compkey, bool isComputerPublicKeyMissing)
         {
-            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync("com.melmerex.dha.register");
+            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync(Constants.NamedPipes.RegisterPipeName);
 
             RegisterRequest request = new RegisterRequest
             {
@@ -47,7 +48,7 @@ namespace ObmeLia.Utilities.Services
 
         public async Task<ValnovanSecurePayloadSignatures> SignPayload(string akey, string ukey, byte[] unsignedPayload)
         {
-            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync("com.melmerex.dha.sign_payload");
+            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync(Constants.NamedPipes.SignPayloadPipeName);
 
             // The payload goes over the wire as Base64 text inside the request.
             string unsignedPayloadBase64 = Convert.ToBase64String(unsignedPayload);
@@ -76,7 +77,7 @@ namespace ObmeLia.Utilities.Services
 
         public async Task<bool> CleanupRegistrationData(string akey, string ukey)
         {
-            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync("com.melmerex.dha.cleanup_registration_data");
+            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync(Constants.NamedPipes.CleanupRegistrationDataPipeName);
 
             CleanupRegistrationDataRequest request = new CleanupRegistrationDataRequest
             {
@@ -98,7 +99,7 @@ namespace ObmeLia.Utilities.Services
 
         public async Task<string> GetComputerKey(string akey)
         {
-            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync("com.melmerex.dha.get_compkey");
+            using IRpcConnection connection = await RpcConnectionFactory.SecureConnectAsync(Constants.NamedPipes.GetComputerKeyPipeName);
 
             GetComputerKeyRequest request = new GetComputerKeyRequest()
             {

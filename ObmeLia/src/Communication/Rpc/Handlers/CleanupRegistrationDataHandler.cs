@@ -16,7 +16,7 @@ namespace ObmeLia.Communication.Rpc.Handlers
     {
         private static ILog logger = LogManager.GetLogger<CleanupRegistrationDataHandler>();
 
-        public const string PipeName = "com.melmerex.dha.cleanup_registration_data";
+        public const string PipeName = Configuration.Constants.NamedPipes.CleanupRegistrationDataPipeName;
 
         private readonly IRegistrationService registrationService;
 
@@ -44,7 +44,7 @@ namespace ObmeLia.Communication.Rpc.Handlers
                 // The keys are redacted before being written to the log.
                 logger.Info($"Removing stored keys for key pair {LoggingUtilities.Redact(akey)}/{LoggingUtilities.Redact(ukey)}");
                 registrationService.RemoveKeys(akey, ukey);
-                logger.Info($"Keys succesfully removed. sending success response to client");
+                logger.Info("Keys succesfully removed. sending success response to client");
 
                 var response = new CleanupRegistrationDataResponse()
                 {

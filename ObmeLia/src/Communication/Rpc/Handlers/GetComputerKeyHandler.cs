@@ -19,7 +19,7 @@ namespace ObmeLia.Communication.Rpc.Handlers
     {
         private static ILog logger = LogManager.GetLogger<GetComputerKeyHandler>();
 
-        public const string PipeName = "com.melmerex.dha.get_compkey";
+        public const string PipeName = Configuration.Constants.NamedPipes.GetComputerKeyPipeName;
 
         private readonly IRegistrationService RegistrationService;
 
