@@ -9,7 +9,7 @@ namespace ObmeLia.Utilities
 {
     public class TpmUtilities
     {
-        // . Turn Tpm2x TpmPublic public key into an ECDsa key object (System.Security.Cryptography.ECDsa)
+        // Turn a Tpm2Lib TpmPublic public key into an ECDsa key object (System.Security.Cryptography.ECDsa)
         public static ECDsa ExportTpmEcdsaPublicKeyAsCng(TpmPublic publicKey)
         {
             // The casts assume an ECC key and throw InvalidCastException for any other key type.
@@ -55,12 +55,11 @@ namespace ObmeLia.Utilities
             string pemFooter = "-----END " + header + "-----";
             string pemBase64 = Convert.ToBase64String(der, Base64FormattingOptions.InsertLineBreaks);
             pemBase64 = pemBase64.Replace("\r", "");
-            string pem = pemHeader + "\n" + pemBase64 + "\n" + pemFooter;
-            return pem;
+            return pemHeader + "\n" + pemBase64 + "\n" + pemFooter;
         }
 
-        // . Turn Tpm2x SignatureEcdsa signature into ASN.1 DER format used by OpenSSL (https://tools.ietf.org/html/rfc3279#section-2.2.3).
-        // . Suitable for OpenSSL validation.
+        // Turn a Tpm2Lib SignatureEcdsa signature into ASN.1 DER format used by OpenSSL (https://tools.ietf.org/html/rfc3279#section-2.2.3).
+        // Suitable for OpenSSL validation.
         public static byte[] ExportSignatureAsAsn1Der(SignatureEcdsa signature)
         {
             return ConvertToAsn1Der(signature.signatureR, signature.signatureS);
@@ -113,8 +112,8 @@ namespace ObmeLia.Utilities
         /// </summary>
         private static ECCurve GetEccCurve(EccCurve curveID)
         {
-            EccCurves.TryGetValue(curveID, out ECCurve curveOid);
-            return curveOid;
+            EccCurves.TryGetValue(curveID, out ECCurve curve);
+            return curve;
         }
 
         private static void WriteAlgorithmIdentifier(ECParameters ecParameters, AsnWriter writer)

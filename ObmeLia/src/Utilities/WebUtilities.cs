@@ -13,11 +13,11 @@ namespace ObmeLia.Utilities
 {
     public static class WebUtilities
     {
+        public static readonly IReadOnlyCollection<Regex> AllowedHosts;
+
         /// <summary>
         /// AllowedExternalHosts is never assigned here and stays null.
         /// </summary>
-        public static readonly IReadOnlyCollection<Regex> AllowedHosts;
-
         public static readonly IReadOnlyCollection<Regex> AllowedExternalHosts;
 
         static WebUtilities()
@@ -31,12 +31,8 @@ namespace ObmeLia.Utilities
         /// </summary>
         public static bool IsValidValnovanUri(Uri uri, IReadOnlyCollection<Regex> validHosts = null)
         {
-            bool validScheme = true;
-
             // only allow https uris
-            validScheme = uri == null || !uri.IsAbsoluteUri || uri.Scheme != "https";
-
-            if (uri == null || !uri.IsAbsoluteUri || validScheme)
+            if (uri == null || !uri.IsAbsoluteUri || uri.Scheme != "https")
             {
                 return false;
             }
@@ -65,8 +61,8 @@ namespace ObmeLia.Utilities
 
             try
             {
-                var _uri = new Uri(fullUri);
-                return _uri.Scheme + "://" + _uri.Host;
+                var uri = new Uri(fullUri);
+                return uri.Scheme + "://" + uri.Host;
             }
             catch (Exception)
             {

@@ -29,7 +29,7 @@ namespace ObmeLia.Utilities
                 out peUse);
         }
 
-        public bool ConvertSidToStringSid([MarshalAs(UnmanagedType.LPArray)] byte[] pSID, out System.IntPtr ptrSid)
+        public bool ConvertSidToStringSid([MarshalAs(UnmanagedType.LPArray)] byte[] pSID, out IntPtr ptrSid)
         {
             return Win32ImportWrapper.ConvertSidToStringSid(pSID, out ptrSid);
         }

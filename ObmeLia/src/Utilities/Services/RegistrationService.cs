@@ -18,13 +18,13 @@ namespace ObmeLia.Utilities.Services
         public RegistrationService(ITpmConnector tpmConnector,
                 ITpmService tpmService,
                 IKeyStorageService keyStorageService,
-                IECDsaConnector eCDsaConnector,
+                IECDsaConnector ecdsaConnector,
                 IHashingService hashingService)
         {
             this.TpmConnector = tpmConnector;
             this.TpmService = tpmService;
             this.KeyStorageService = keyStorageService;
-            this.ECDsaConnector = eCDsaConnector;
+            this.ECDsaConnector = ecdsaConnector;
             this.HashingService = hashingService;
         }
 
@@ -190,11 +190,11 @@ namespace ObmeLia.Utilities.Services
         {
             byte[] tpmPublicKeyBytes = this.KeyStorageService.RetrieveKey(publicKeyFileName);
             byte[] tpmPrivateKeyBytes = this.KeyStorageService.RetrieveKey(privateKeyFileName);
-            byte[] encryptedDeviceIdBytes = this.KeyStorageService.RetrieveKey(storedKeyFileName);
+            byte[] encryptedStoredKeyBytes = this.KeyStorageService.RetrieveKey(storedKeyFileName);
 
             using ITpm tpm = this.TpmConnector.Connect();
             var decryptKeyHandle = this.TpmService.LoadKey(tpm, tpmPublicKeyBytes, tpmPrivateKeyBytes);
-            byte[] decryptedData = this.TpmService.DecryptData(tpm, decryptKeyHandle, encryptedDeviceIdBytes);
+            byte[] decryptedData = this.TpmService.DecryptData(tpm, decryptKeyHandle, encryptedStoredKeyBytes);
             tpm.SafeFlushContext(decryptKeyHandle);
 
             // Decrypted bytes are read back as UTF-8, matching how EncryptAndStoreTpmKey encoded

@@ -19,8 +19,8 @@ namespace ObmeLia.Utilities.Services
 			settings.UseSimpleDictionaryFormat = true;
             // Uses the runtime type of data, not T, so derived types serialize with their own
             // members; a null data throws here.
-            var serializer1 = new DataContractJsonSerializer(data.GetType(), settings);
-            serializer1.WriteObject(objStream, data);
+            var serializer = new DataContractJsonSerializer(data.GetType(), settings);
+            serializer.WriteObject(objStream, data);
             return objStream;
         }
 
@@ -31,7 +31,7 @@ namespace ObmeLia.Utilities.Services
                 // Set position to beginning of stream before writing to string as WriteObject doesn't
                 // set it back to the beginning.
                 objStream.Position = 0;
-                using (StreamReader sr = new System.IO.StreamReader(objStream))
+                using (StreamReader sr = new StreamReader(objStream))
                 {
                     // StreamReader disposes the underlying stream too; the outer using then
                     // disposes it a second time, which MemoryStream tolerates.
@@ -56,7 +56,7 @@ namespace ObmeLia.Utilities.Services
             // deserialization error; a null array throws.
             if (data.Length < 1)
             {
-                return default(T);
+                return default;
             }
 
             MemoryStream dataStream = new MemoryStream();

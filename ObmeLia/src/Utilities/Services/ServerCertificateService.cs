@@ -37,21 +37,21 @@ namespace ObmeLia.Utilities.Services
         {
             // The last certificate in the chain should be one of the pinned CA
             // certificates.
-            X509Certificate2? leaf = chain.ChainElements.Cast<X509ChainElement>().LastOrDefault()?.Certificate;
-            if (leaf == null)
+            X509Certificate2? rootCertificate = chain.ChainElements.Cast<X509ChainElement>().LastOrDefault()?.Certificate;
+            if (rootCertificate == null)
             {
                 return false;
             }
 
-            byte[] tbsHash;
+            byte[] certificateHash;
             using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
             {
-                tbsHash = sha256.ComputeHash(leaf.RawData);
+                certificateHash = sha256.ComputeHash(rootCertificate.RawData);
             }
 
             // BitConverter yields uppercase hex pairs joined by dashes, e.g. "0A-1B-...", so
             // pinned entries must use that exact form.
-            string sha = BitConverter.ToString(tbsHash);
+            string sha = BitConverter.ToString(certificateHash);
             return CertificateShas.Contains(sha);
         }
 

@@ -27,7 +27,7 @@ namespace ObmeLia.Utilities.Services
         {
             // The owner authorization value is also used as the auth value of every key created
             // under this primary.
-            var hostData = tpm.OwnerAuth;
+            var ownerAuth = tpm.OwnerAuth;
             // A primary storage key has to be restricted with a symmetric definition; AES-128 in
             // CFB mode is the usual parent setting.
             var persistentStorageTemplate = new EccParms(new SymDefObject(TpmAlgId.Aes, 128, TpmAlgId.Cfb),
@@ -50,17 +50,15 @@ namespace ObmeLia.Utilities.Services
 
             // The primary handle is transient, and the caller has to flush it after use or TPM
             // object slots run out.
-            var primaryStorageHandle = tpm.CreatePrimary(RhOwner,
-                                                         new SensitiveCreate((byte[])hostData, null),
-                                                         publicStorageTemplate,
-                                                         null,
-                                                         new PcrSelection[0],
-                                                         out var _,
-                                                         out var _,
-                                                         out var _,
-                                                         out var _);
-
-            return primaryStorageHandle;
+            return tpm.CreatePrimary(RhOwner,
+                                     new SensitiveCreate((byte[])ownerAuth, null),
+                                     publicStorageTemplate,
+                                     null,
+                                     new PcrSelection[0],
+                                     out var _,
+                                     out var _,
+                                     out var _,
+                                     out var _);
         }
 
         /// <summary>
@@ -73,7 +71,7 @@ namespace ObmeLia.Utilities.Services
         public (TpmPublic publicKey, TpmPrivate privateData) CreateSigningKey(ITpm tpm)
         {
             // Load HWSRK - Hardware Storage Root Key
-            var hostData = tpm.OwnerAuth;
+            var ownerAuth = tpm.OwnerAuth;
             // The child key is wrapped by this parent, so LoadKey has to rebuild the same primary
             // to load it.
             var primaryStorageHandle = GetPrimaryStorageKey(tpm);
@@ -97,17 +95,17 @@ namespace ObmeLia.Utilities.Services
             // here; LoadKey has to be called before it can be used.
             try
             {
-                var createProofSig = tpm.Create(primaryStorageHandle,
-                                         new SensitiveCreate((byte[])hostData, null),
+                var privateBlob = tpm.Create(primaryStorageHandle,
+                                         new SensitiveCreate((byte[])ownerAuth, null),
                                          signingTemplate,
                                          null,
                                          new PcrSelection[0],
                                          out var publicBlob,
-                                         out var creationData,
-                                         out var digest,
-                                         out var ticket);
+                                         out _,
+                                         out _,
+                                         out _);
 
-                return (publicBlob, createProofSig);
+                return (publicBlob, privateBlob);
             }
             finally
             {
@@ -127,7 +125,7 @@ namespace ObmeLia.Utilities.Services
         public (TpmPublic publicKey, TpmPrivate privateData) CreateEncryptionKey(ITpm tpm)
         {
             // Load HWSRK - Hardware Storage Root Key
-            var hostData = tpm.OwnerAuth;
+            var ownerAuth = tpm.OwnerAuth;
             var primaryStorageHandle = GetPrimaryStorageKey(tpm);
 
             // A 2048-bit modulus with no fixed scheme, so the padding scheme is chosen on each
@@ -150,17 +148,17 @@ namespace ObmeLia.Utilities.Services
 
             try
             {
-                var createProofEnc = tpm.Create(primaryStorageHandle,
-                                         new SensitiveCreate((byte[])hostData, null),
+                var privateBlob = tpm.Create(primaryStorageHandle,
+                                         new SensitiveCreate((byte[])ownerAuth, null),
                                          encryptionTemplate,
                                          null,
                                          new PcrSelection[0],
                                          out var publicBlob,
-                                         out var creationData,
-                                         out var digest,
-                                         out var ticket);
+                                         out _,
+                                         out _,
+                                         out _);
 
-                return (publicBlob, createProofEnc);
+                return (publicBlob, privateBlob);
             }
             finally
             {
@@ -187,9 +185,7 @@ namespace ObmeLia.Utilities.Services
             try
             {
                 // The returned handle is transient and stays loaded until the caller flushes it.
-                var keyHandle = tpm.Load(primaryStorageHandle, privateData, publicBlob);
-
-                return keyHandle;
+                return tpm.Load(primaryStorageHandle, privateData, publicBlob);
             }
             finally
             {
@@ -229,9 +225,7 @@ namespace ObmeLia.Utilities.Services
                                      TpmHashCheck.Null());
 
             // Export value to .NET SignatureECDsa
-            var exportedSignature = TpmUtilities.ExportSignatureAsAsn1Der(signature as SignatureEcdsa);
-            
-            return exportedSignature;
+            return TpmUtilities.ExportSignatureAsAsn1Der(signature as SignatureEcdsa);
         }
 
         /// <summary>
@@ -245,10 +239,9 @@ namespace ObmeLia.Utilities.Services
         {
             // RSA-OAEP with SHA-256 on a 2048-bit key accepts at most 256 - 2*32 - 2 = 190 bytes
             // of plaintext.
-            var encryptedCipher = tpm.RsaEncrypt(encryptionKeyHandle,
-                                                 dataToEncrypt,
-                                                 new SchemeOaep(HashingAlgorithm));
-            return encryptedCipher;
+            return tpm.RsaEncrypt(encryptionKeyHandle,
+                                  dataToEncrypt,
+                                  new SchemeOaep(HashingAlgorithm));
         }
 
 
@@ -262,10 +255,9 @@ namespace ObmeLia.Utilities.Services
         public byte[] DecryptData(ITpm tpm, TpmHandle encryptionKeyHandle, byte[] cipherToDecrypt)
         {
             // Decryption has to use the same OAEP scheme and hash as EncryptData or it fails.
-            var decryptedData = tpm.RsaDecrypt(encryptionKeyHandle,
-                                               cipherToDecrypt,
-                                               new SchemeOaep(HashingAlgorithm));
-            return decryptedData;
+            return tpm.RsaDecrypt(encryptionKeyHandle,
+                                  cipherToDecrypt,
+                                  new SchemeOaep(HashingAlgorithm));
         }
     }
 }

@@ -1,3 +1,4 @@
+using ObmeLia.Configuration;
 using ObmeLia.WiFi;
 using System;
 using System.Collections.Generic;
@@ -38,7 +39,7 @@ namespace ObmeLia.Utilities.Services
                 var network = new WiFiNetwork(match.Groups[1].Value, match.Groups[2].Value.Trim(), Convert.ToDouble(match.Groups[3].Value));
                 // The rescan can list the same SSID and BSSID pair more than once; only the first
                 // one is kept.
-                if (networks.Find(n => n.Ssid == network.Ssid && n.Bssid == network.Bssid) == default)
+                if (networks.Find(n => n.Ssid == network.Ssid && n.Bssid == network.Bssid) == null)
                 {
                     networks.Add(network);
                 }
@@ -72,17 +73,17 @@ namespace ObmeLia.Utilities.Services
 
             // An empty list returns no hashes before Min is called, because Min throws on an empty
             // sequence.
-            if (networks.Any() == false)
+            if (!networks.Any())
             {
                 return Enumerable.Empty<string>();
             }
 
-            var networksSortedBySignalStrength = SortNetworksBySignalStrength(networks).Take(100); // Pick the strongest 100 networks
+            var networksSortedBySignalStrength = SortNetworksBySignalStrength(networks).Take(Constants.WiFi.MaxNetworksForFingerprint); // Pick the strongest networks
             var hashedStrings = new List<string>();
 
             // This is a min-hash: each i acts as a separate hash function, giving 100 values of 8
             // hex digits each, so two nearby sets of networks share many of those values.
-            for (var i = 0; i < 100; i++)
+            for (var i = 0; i < Constants.WiFi.FingerprintSize; i++)
             {
                 // Compute the chosen function on the strings along with the salt and keep the minimum.
                 // This prevents a malicious actor from replaying the hash list and being able to be

@@ -60,11 +60,11 @@ namespace ObmeLia.Utilities.Services.Package
                     .Split('\n');
                 // The capture starts with a digit, so a one-digit version such as "5" matches too.
                 var pattern = @"^Version\s*:\s*([0-9][0-9.]*)";
-                var version = packageInfo.Select(line => { return Regex.Match(line, pattern); })
+                var versionMatch = packageInfo.Select(line => Regex.Match(line, pattern))
                     .FirstOrDefault(m => m.Success);
-                if (version != null)
+                if (versionMatch != null)
                 {
-                    return version.Groups[1].Value;
+                    return versionMatch.Groups[1].Value;
                 }
                 
             }
